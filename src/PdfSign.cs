@@ -1,0 +1,330 @@
+using System.Globalization;
+using System.Security.Cryptography;
+using System.Security.Cryptography.Pkcs;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+
+namespace VelviVel;
+
+/// <summary>
+/// เซ็น PDF แบบ PKCS7 detached (adbe.pkcs7.detached) โดยต่อท้ายไฟล์
+/// เป็น incremental update และตรวจลายเซ็นที่มีอยู่
+/// </summary>
+internal static class PdfSign
+{
+    /// <summary>ที่ว่างของ /Contents <hex> — มีขนาดคงที่ก่อนยัดลายเซ็น</summary>
+    const int Room = 16384;
+
+    /// <summary>เซ็นไฟล์ PDF แล้วคืนชื่อผู้ลงนาม</summary>
+    public static string Sign(string path, string certPath, string certPassword,
+        byte[]? key)
+    {
+        var cert = new X509Certificate2(certPath, certPassword,
+            X509KeyStorageFlags.Exportable | X509KeyStorageFlags.EphemeralKeySet);
+        if (!cert.HasPrivateKey) { throw new InvalidDataException("pdf-cert"); }
+        var original = File.ReadAllBytes(path);
+        var file = PdfFile.Load(path);
+        if (file.Trailer.Get("/Root") is not PdfRef rootRef) { throw new InvalidDataException("pdf-root"); }
+        if (file.Find(rootRef.Id)?.Body is not PdfDict root) { throw new InvalidDataException("pdf-root"); }
+        var size = file.Objects.Max(item => item.Id) + 1;
+        var sigId = size++;
+        var widId = size++;
+        // page แรกถือ widget ของลายเซ็น
+        var newPage = 0;
+        var newPages = 0;
+        PdfDict? pageDict = null, pagesDict = null;
+        if (root.Get("/Pages") is PdfRef pagesRef
+            && file.Find(pagesRef.Id)?.Body is PdfDict rootPages)
+        {
+            var leaf = FirstPage(file, rootPages);
+            if (leaf > 0)
+            {
+                newPage = size++;
+                newPages = size++;
+                pageDict = CloneDict((PdfDict)file.Find(leaf)!.Body);
+                pageDict.Set("/Parent", new PdfRef { Id = newPages, Gen = 0 });
+                // /Annots ของ page ทำสำเนาใหม่แล้วเพิ่ม widget
+                var pageAnnots = pageDict.Get("/Annots") as PdfArray;
+                var newAnnots = pageAnnots != null
+                    ? CloneArray(pageAnnots) : new PdfArray();
+                newAnnots.Items.Add(new PdfRef { Id = widId, Gen = 0 });
+                pageDict.Set("/Annots", newAnnots);
+                pagesDict = CloneDict(rootPages);
+                // /Kids ทำสำเนาใหม่ ให้ตัวแรกชี้ page ใหม่
+                if (pagesDict.Get("/Kids") is PdfArray kids)
+                {
+                    var newKids = CloneArray(kids);
+                    if (newKids.Items.Count > 0 && newKids.Items[0] is PdfRef)
+                    { newKids.Items[0] = new PdfRef { Id = newPage, Gen = 0 }; }
+                    pagesDict.Set("/Kids", newKids);
+                }
+            }
+        }
+        // Catalog
+        var acroForm = CloneDict(root);
+        if (newPages > 0)
+        { acroForm.Set("/Pages", new PdfRef { Id = newPages, Gen = 0 }); }
+        var acro = new PdfDict();
+        acro.Set("/SigFlags", new PdfNum { Raw = "3" });
+        acro.Set("/Fields", new PdfArray { Items = new List<PdfNode> { new PdfRef { Id = widId, Gen = 0 } } });
+        acroForm.Set("/AcroForm", acro);
+        var catId = size++;
+        // widget field ลายเซ็น — Rect [0,0,0,0] ไม่วาดบนหน้า, /P คือ page แรก
+        var widget = new PdfDict();
+        widget.Set("/FT", new PdfName { Name = "/Sig" });
+        widget.Set("/Type", new PdfName { Name = "/Annot" });
+        widget.Set("/Subtype", new PdfName { Name = "/Widget" });
+        widget.Set("/T", Wrap(key, Encoding.ASCII.GetBytes("VelviVel")));
+        widget.Set("/V", new PdfRef { Id = sigId, Gen = 0 });
+        widget.Set("/F", new PdfNum { Raw = "4" });
+        widget.Set("/Rect", new PdfArray { Items = new List<PdfNode>
+        {
+            new PdfNum { Raw = "0" }, new PdfNum { Raw = "0" },
+            new PdfNum { Raw = "0" }, new PdfNum { Raw = "0" },
+        } });
+        if (newPage > 0) { widget.Set("/P", new PdfRef { Id = newPage, Gen = 0 }); }
+        var reason = Wrap(key, Encoding.ASCII.GetBytes("VelviVel"));
+        var signed = Wrap(key, Encoding.ASCII.GetBytes(
+            "D:" + DateTimeOffset.Now.ToOffset(TimeSpan.FromHours(7))
+                .ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture) + "+07'00'"));
+        // ทุก object ใหม่ต้องลง xref ให้ครบ
+        var offsets = new Dictionary<int, int>();
+        using var appendix = new MemoryStream();
+        void Obj(int fp, PdfNode node)
+        {
+            appendix.WriteByte((byte)'\n');
+            offsets[fp] = original.Length + (int)appendix.Length;
+            appendix.Write(Encoding.ASCII.GetBytes(
+                fp.ToString(CultureInfo.InvariantCulture) + " 0 obj\n"));
+            PdfFile.WriteNode(appendix, node);
+            appendix.Write(Encoding.ASCII.GetBytes("\nendobj\n"));
+        }
+        if (pageDict != null && pagesDict != null)
+        {
+            Obj(newPage, pageDict);
+            Obj(newPages, pagesDict);
+        }
+        Obj(widId, widget);
+        var sig = new PdfDict();
+        sig.Set("/Type", new PdfName { Name = "/Sig" });
+        sig.Set("/Filter", new PdfName { Name = "/Adobe.PPKLite" });
+        sig.Set("/SubFilter", new PdfName { Name = "/adbe.pkcs7.detached" });
+        sig.Set("/Reason", reason);
+        sig.Set("/M", signed);
+        var byteRangeHint = "[" + string.Concat(Enumerable.Repeat('0', 10)) + " "
+            + string.Concat(Enumerable.Repeat('0', 10)) + " "
+            + string.Concat(Enumerable.Repeat('0', 10)) + " "
+            + string.Concat(Enumerable.Repeat('0', 10)) + "]";
+        var slot = new string('0', Room * 2);
+        appendix.WriteByte((byte)'\n');
+        offsets[sigId] = original.Length + (int)appendix.Length;
+        appendix.Write(Encoding.ASCII.GetBytes(
+            sigId.ToString(CultureInfo.InvariantCulture) + " 0 obj\n<<"));
+        foreach (var (key2, value) in sig.Items)
+        {
+            appendix.Write(Encoding.ASCII.GetBytes(key2 + " "));
+            PdfFile.WriteNode(appendix, value);
+        }
+        appendix.Write(Encoding.ASCII.GetBytes("/ByteRange " + byteRangeHint));
+        var contentsPos = original.Length + (int)appendix.Length + "/Contents ".Length;
+        appendix.Write(Encoding.ASCII.GetBytes("/Contents <" + slot + ">"));
+        appendix.Write(Encoding.ASCII.GetBytes(">>\nendobj\n"));
+        Obj(catId, acroForm);
+        var xrefOffset = original.Length + (int)appendix.Length;
+        var touched = new List<int>();
+        if (newPages > 0) { touched.Add(newPage); touched.Add(newPages); }
+        touched.Add(widId); touched.Add(sigId); touched.Add(catId);
+        appendix.Write(Encoding.ASCII.GetBytes("xref\n"));
+        foreach (var fp in touched.OrderBy(item => item))
+        {
+            appendix.Write(Encoding.ASCII.GetBytes(
+                fp.ToString(CultureInfo.InvariantCulture) + " 1\n"
+                + offsets[fp].ToString("D10", CultureInfo.InvariantCulture) + " 00000 n \n"));
+        }
+        var trailer = new PdfDict();
+        trailer.Set("/Size", new PdfNum { Raw = size.ToString(CultureInfo.InvariantCulture) });
+        trailer.Set("/Root", new PdfRef { Id = catId, Gen = 0 });
+        trailer.Set("/Prev", new PdfNum { Raw = StartOf(original).ToString(CultureInfo.InvariantCulture) });
+        if (file.Trailer.Get("/Encrypt") is { } encrypt) { trailer.Set("/Encrypt", encrypt); }
+        if (file.Trailer.Get("/ID") is PdfArray kept) { trailer.Set("/ID", kept); }
+        appendix.Write(Encoding.ASCII.GetBytes("trailer\n"));
+        PdfFile.WriteNode(appendix, trailer);
+        appendix.Write(Encoding.ASCII.GetBytes("\nstartxref\n"
+            + xrefOffset.ToString(CultureInfo.InvariantCulture) + "\n%%EOF\n"));
+        var bytes = appendix.ToArray();
+        var output = new byte[original.Length + bytes.Length];
+        Buffer.BlockCopy(original, 0, output, 0, original.Length);
+        Buffer.BlockCopy(bytes, 0, output, original.Length, bytes.Length);
+        var brPos = IndexOf(output, Encoding.ASCII.GetBytes("/ByteRange ["), original.Length);
+        var rangeEnd = contentsPos + 1 + slot.Length;
+        var real = string.Join(" ",
+            0.ToString("D10", CultureInfo.InvariantCulture),
+            contentsPos.ToString("D10", CultureInfo.InvariantCulture),
+            (rangeEnd + 1).ToString("D10", CultureInfo.InvariantCulture),
+            (output.Length - (rangeEnd + 1)).ToString("D10", CultureInfo.InvariantCulture));
+        var realBytes = Encoding.ASCII.GetBytes(real);
+        Buffer.BlockCopy(realBytes, 0, output, brPos + "/ByteRange [".Length, realBytes.Length);
+        var first = new byte[contentsPos];
+        Buffer.BlockCopy(output, 0, first, 0, contentsPos);
+        var tailLength = output.Length - (rangeEnd + 1);
+        var covered = new byte[first.Length + tailLength];
+        Buffer.BlockCopy(first, 0, covered, 0, first.Length);
+        Buffer.BlockCopy(output, rangeEnd + 1, covered, first.Length, tailLength);
+        var cms = new SignedCms(new ContentInfo(covered), detached: true);
+        cms.ComputeSignature(new CmsSigner(cert) { IncludeOption = X509IncludeOption.EndCertOnly }, silent: true);
+        var packet = cms.Encode();
+        // PDF เข้ารหัส → ห่อลายเซ็นด้วย key ของไฟล์
+        if (key != null) { packet = PdfAes.Pack(key, packet); }
+        if (packet.Length > Room) { throw new InvalidDataException("pdf-sig-room"); }
+        var hex = Encoding.ASCII.GetBytes(Convert.ToHexString(packet).PadRight(slot.Length, '0'));
+        Buffer.BlockCopy(hex, 0, output, contentsPos + 1, hex.Length);
+        File.WriteAllBytes(path, output);
+        return cert.GetNameInfo(X509NameType.SimpleName, false);
+    }
+
+    /// <summary>ตรวจลายเซ็น + ว่า byte ที่ถูกเซ็น ยังเป็นไฟล์เดิม ไหม</summary>
+    public static bool TryVerify(string path, string? password, out string name)
+    {
+        name = "";
+        try
+        {
+            var data = File.ReadAllBytes(path);
+            var key = Encoding.ASCII.GetBytes("/ByteRange [");
+            var hit = LastOf(data, key);
+            if (hit < 0) { return false; }
+            var ranges = new int[4];
+            var pos = hit + key.Length;
+            for (var i = 0; i < 4; i++)
+            {
+                while (pos < data.Length && data[pos] == ' ') { pos++; }
+                var start = pos;
+                while (pos < data.Length && data[pos] >= '0' && data[pos] <= '9') { pos++; }
+                ranges[i] = int.Parse(Encoding.ASCII.GetString(data, start, pos - start),
+                    CultureInfo.InvariantCulture);
+            }
+            var contentsKey = Encoding.ASCII.GetBytes("/Contents <");
+            var contentsAt = IndexOf(data, contentsKey, hit);
+            if (contentsAt < 0) { return false; }
+            contentsAt += contentsKey.Length;
+            var end = contentsAt;
+            while (end < data.Length && data[end] != '>') { end++; }
+            // ByteRange ต้องครอบทั้งไฟล์ ยกเว้นเฉพาะ /Contents <hex>
+            if (ranges[0] != 0 || ranges[1] != contentsAt - 1 || ranges[2] != end + 1
+                || (long)ranges[2] + ranges[3] != data.Length)
+            { return false; }
+            var hex = Encoding.ASCII.GetString(data, contentsAt, end - contentsAt).Trim();
+            if (hex.Length % 2 == 1) { hex += "0"; }
+            var blob = Convert.FromHexString(hex);
+            byte[]? unlock = null;
+            if (!string.IsNullOrEmpty(password))
+            {
+                var whole = PdfFile.Load(path);
+                if (whole.Trailer.Get("/Encrypt") is PdfRef encryptRef
+                    && whole.Find(encryptRef.Id)?.Body is PdfDict enc
+                    && PdfAes.Unlock(enc, password, out var key2))
+                { unlock = key2; }
+            }
+            // ก้อนที่ห่อไว้ไม่ขึ้นต้น 0x30 (CMS DER ขึ้นต้น 0x30)
+            if (unlock != null && blob.Length >= 32 && blob.Length % 16 == 0
+                && blob[0] != 0x30)
+            { blob = PdfAes.Unpack(unlock, blob); }
+            var covered = new byte[ranges[1] + ranges[3]];
+            Buffer.BlockCopy(data, ranges[0], covered, 0, ranges[1]);
+            Buffer.BlockCopy(data, ranges[2], covered, ranges[1], ranges[3]);
+            var cms = new SignedCms(new ContentInfo(covered), detached: true);
+            cms.Decode(blob);
+            cms.CheckSignature(verifySignatureOnly: true);
+            var signerCert = cms.SignerInfos.Count > 0 ? cms.SignerInfos[0].Certificate : null;
+            name = signerCert == null
+                ? "" : signerCert.GetNameInfo(X509NameType.SimpleName, false);
+            return true;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
+    /// <summary>page แรก (ใน document order ตาม /Kids)</summary>
+    static int FirstPage(PdfFile file, PdfDict pages)
+    {
+        if (pages.Get("/Kids") is not PdfArray kids) { return 0; }
+        foreach (var node in kids.Items)
+        {
+            if (node is not PdfRef reference) { continue; }
+            if (file.Find(reference.Id)?.Body is not PdfDict item) { continue; }
+            if (item.Get("/Type") is PdfName kind && kind.Name == "/Page") { return reference.Id; }
+            if (item.Get("/Type") is PdfName pkind && pkind.Name == "/Pages")
+            {
+                var first = FirstPage(file, item);
+                if (first > 0) { return first; }
+            }
+        }
+        return 0;
+    }
+
+    /// <summary>สร้าง PFX แบบ self-signed สำหรับเซ็น PDF</summary>
+    public static void MakeCert(string path, string password, string name)
+    {
+        using var rsa = RSA.Create(2048);
+        var request = new CertificateRequest(
+            "CN=" + name, rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        request.CertificateExtensions.Add(new X509KeyUsageExtension(
+            X509KeyUsageFlags.DigitalSignature, false));
+        var certificate = request.CreateSelfSigned(
+            DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(2));
+        File.WriteAllBytes(path, certificate.Export(X509ContentType.Pfx, password));
+    }
+
+    static PdfDict CloneDict(PdfDict source)
+    {
+        var clone = new PdfDict();
+        foreach (var (itemKey, itemValue) in source.Items) { clone.Items.Add((itemKey, itemValue)); }
+        clone.Stream = source.Stream;
+        return clone;
+    }
+
+    static PdfArray CloneArray(PdfArray source)
+    {
+        return new PdfArray { Items = new List<PdfNode>(source.Items) };
+    }
+
+    static int StartOf(byte[] data)
+    {
+        var key = Encoding.ASCII.GetBytes("startxref");
+        var at = LastOf(data, key) + key.Length;
+        while (at < data.Length && data[at] is (byte)'\r' or (byte)'\n' or (byte)' ') { at++; }
+        var start = at;
+        while (at < data.Length && data[at] >= '0' && data[at] <= '9') { at++; }
+        return int.Parse(Encoding.ASCII.GetString(data, start, at - start),
+            CultureInfo.InvariantCulture);
+    }
+
+    static int IndexOf(byte[] data, byte[] needle, int from = 0)
+    {
+        for (var i = from; i + needle.Length <= data.Length; i++)
+        {
+            var match = true;
+            for (var j = 0; j < needle.Length; j++)
+            { if (data[i + j] != needle[j]) { match = false; break; } }
+            if (match) { return i; }
+        }
+        return -1;
+    }
+
+    static int LastOf(byte[] data, byte[] needle)
+    {
+        for (var i = data.Length - needle.Length; i >= 0; i--)
+        {
+            var match = true;
+            for (var j = 0; j < needle.Length; j++)
+            { if (data[i + j] != needle[j]) { match = false; break; } }
+            if (match) { return i; }
+        }
+        return -1;
+    }
+
+    /// <summary>สตริงใน PDF — ห่อด้วย key เมื่อ PDF เข้ารหัส</summary>
+    internal static PdfStr Wrap(byte[]? crypt, byte[] plain) =>
+        new PdfStr { Bytes = crypt == null ? plain : PdfAes.Pack(crypt, plain) };
+}
