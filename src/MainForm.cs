@@ -20,7 +20,7 @@ sealed class MainForm : Form
         Text = "VelviVel";
         Width = 1180; Height = 780; StartPosition = FormStartPosition.CenterScreen;
         Font = new Font("Segoe UI", 9);
-        FlowLayoutPanel bar = new() { Dock = DockStyle.Top, Height = 78, WrapContents = true, Padding = new Padding(6) };
+        FlowLayoutPanel bar = new() { Dock = DockStyle.Top, Height = 78, AutoSize = true, WrapContents = true, Padding = new Padding(6) };
         Add(bar, "open", OpenFile);
         // Every tool added with paid set to true gets its Tag prefixed "paid:"; ApplyText strips
         // that prefix again, so either way the text key is the tools dictionary key.
@@ -111,6 +111,8 @@ sealed class MainForm : Form
         index = Math.Clamp(next, 0, book.PageCount - 1);
         Image? old = page.Image;
         page.Image = book.Render(index, zoom);
+        // The control takes the image's size, so Zoom shows it unscaled and ToPdf maps clicks exactly.
+        page.Size = page.Image.Size;
         // The previous bitmap is disposed only after the PictureBox holds the new one, so the
         // control never paints a disposed image.
         old?.Dispose();
@@ -172,9 +174,8 @@ sealed class MainForm : Form
         Image? image = page.Image;
         if (image == null || book == null) return PointF.Empty;
         PdfSharp.Pdf.PdfPage pdfPage = book.Doc.Pages[index];
-        // This maps a pixel to a PDF point by its fraction of the rendered image. The PictureBox
-        // uses Zoom mode but no size is set here, so this is only exact if the control matches the
-        // image size.
+        // This maps a pixel to a PDF point by its fraction of the rendered image. ShowPage sizes the
+        // PictureBox to the image, so the click's pixel is the image's pixel.
         float x = (float)click.X / image.Width * (float)pdfPage.Width.Point;
         // The y axis is flipped because screen y grows downward while PDF y grows upward from the
         // bottom edge. On a 792 pt page, a click at the image's top becomes 792.

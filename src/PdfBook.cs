@@ -3,6 +3,7 @@ using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using UglyToad.PdfPig;
 using PigDocument = UglyToad.PdfPig.PdfDocument;
+using PdfDocument = PdfSharp.Pdf.PdfDocument;
 
 namespace VelviVel;
 

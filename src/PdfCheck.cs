@@ -36,7 +36,7 @@ internal static class PdfCheck
         using (var book = PdfBook.Open(plain, null))
         {
             var text = book.PageText(0);
-            if (!text.Contains("Drasavo", StringComparison.Ordinal) ||
+            if (!text.Contains("VelviVel", StringComparison.Ordinal) ||
                 !text.Contains("check", StringComparison.Ordinal))
                 throw new InvalidDataException("text");
             book.AddBlank();
@@ -103,7 +103,7 @@ internal static class PdfCheck
     private static void Probe(string path)
     {
         using var book = PdfBook.Open(path, null);
-        var word = book.Words(0).FirstOrDefault(item => item.Text.Contains("Drasavo", StringComparison.Ordinal));
+        var word = book.Words(0).FirstOrDefault(item => item.Text.Contains("VelviVel", StringComparison.Ordinal));
         if (word == null) throw new InvalidDataException("probe");
         // Text was drawn at y 760; a top above 700 means the y value was taken as bottom-up, and a
         // bottom below 140 means it was taken as top-down.

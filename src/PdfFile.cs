@@ -185,7 +185,8 @@ internal sealed class PdfFile
             case PdfNull: output.Write(Encoding.ASCII.GetBytes("null")); break;
             case PdfBool item: output.Write(Encoding.ASCII.GetBytes(item.Value ? "true" : "false")); break;
             case PdfNum item: output.Write(Encoding.ASCII.GetBytes(item.Raw)); break;
-            case PdfName item: output.Write(Encoding.ASCII.GetBytes(item.Name)); break;
+            // PdfScan decodes #xx in names, so spaces, delimiters and other bytes are escaped again.
+            case PdfName item: output.Write(Encoding.ASCII.GetBytes("/" + string.Concat(item.Name.Skip(1).Select(ch => ch > ' ' && ch < 127 && "#()<>[]{}/%".IndexOf(ch) < 0 ? ch.ToString() : "#" + ((int)ch).ToString("X2", CultureInfo.InvariantCulture))))); break;
             case PdfRef item: output.Write(Encoding.ASCII.GetBytes(item.Id.ToString(CultureInfo.InvariantCulture) + " " + item.Gen.ToString(CultureInfo.InvariantCulture) + " R")); break;
             case PdfStr item: output.Write(Encoding.ASCII.GetBytes("<" + Convert.ToHexString(item.Bytes) + ">")); break;
             case PdfArray item:

@@ -14,6 +14,8 @@ internal static class PdfGfx
     {
         if (ready) return;
         GlobalFontSettings.UseWindowsFontsUnderWindows = true;
+        // Off Windows PDFsharp finds no font of its own; its failsafe resolver supplies one.
+        GlobalFontSettings.FallbackFontResolver ??= new PdfSharp.Snippets.Font.FailsafeFontResolver();
         ready = true;
     }
 

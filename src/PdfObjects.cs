@@ -32,7 +32,7 @@ internal sealed class PdfArray : PdfNode
 
 internal sealed class PdfDict : PdfNode
 {
-    public List<(string, PdfNode)> Items = new();
+    public List<(string Key, PdfNode Value)> Items = new();
     public byte[] Stream;
 
     public PdfNode Get(string key)

@@ -96,7 +96,7 @@ internal sealed class PdfScan(byte[] data)
 
     public PdfNode ParseValue()
     {
-        if (!RuntimeHelpers.TryEnsureSufficientExecutionStack()) throw new InvalidDataException("pdf-depth");
+        try { RuntimeHelpers.EnsureSufficientExecutionStack(); } catch (InsufficientExecutionStackException) { throw new InvalidDataException("pdf-depth"); }
         Skip();
         if (Index >= data.Length) throw new InvalidDataException("pdf-end");
         var value = data[Index];

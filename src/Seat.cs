@@ -8,7 +8,8 @@ using System.Text.Json;
 /// </summary>
 sealed class Seat
 {
-  const string BaseUrl = "https://seat-service.example";
+  // VELVIVEL_SEAT_URL points the program at another seat service, such as the stand-in in stubs/seat.
+  static string BaseUrl => Environment.GetEnvironmentVariable("VELVIVEL_SEAT_URL") ?? "https://seat-service.example";
   static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(12) };
   public bool Allowed;
   public string Token = "", Name = "";

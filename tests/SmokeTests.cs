@@ -1,0 +1,7 @@
+namespace VelviVel.Tests;
+
+public class SmokeTests
+{
+    [Fact]
+    public void CheckRuns() => PdfCheck.Run();
+}
