@@ -1,0 +1,74 @@
+using System.Diagnostics;
+using System.Reflection;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace VelviVel.Tests;
+
+/// <summary>
+/// Files made for one test, and the reflection that reaches MainForm's own handlers.
+/// </summary>
+internal static class Help
+{
+    public static string Temp(string name)
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "velvivel-tests");
+        Directory.CreateDirectory(dir);
+        return Path.Combine(dir, Guid.NewGuid().ToString("N") + "-" + name);
+    }
+
+    /// <summary>
+    /// A saved book whose pages hold the given texts, one page each.
+    /// </summary>
+    public static string Pdf(params string[] pages)
+    {
+        var path = Temp("book.pdf");
+        using var book = PdfBook.Create();
+        for (var i = 0; i < pages.Length; i++)
+        {
+            if (i > 0) book.AddBlank();
+            book.DrawText(i, 72, 760, pages[i], 16);
+        }
+        book.Save(path);
+        return path;
+    }
+
+    public static (int Code, string Output) Run(string file, string arguments)
+    {
+        using var process = Process.Start(new ProcessStartInfo(file, arguments) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false })!;
+        var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        return (process.ExitCode, output);
+    }
+
+    const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+
+    public static T Get<T>(object target, string name) => (T)target.GetType().GetField(name, Any)!.GetValue(target);
+
+    public static void Set(object target, string name, object value) => target.GetType().GetField(name, Any)!.SetValue(target, value);
+
+    public static object Call(object target, string name, params object[] args) => target.GetType().GetMethod(name, Any)!.Invoke(target, args);
+
+    /// <summary>
+    /// Clicks a tool bar button as the user would, through its Click handler.
+    /// </summary>
+    public static void Click(MainForm form, string tool) =>
+        typeof(Button).GetMethod("OnClick", Any)!.Invoke(Get<Dictionary<string, Button>>(form, "tools")[tool], [EventArgs.Empty]);
+
+    /// <summary>
+    /// A window holding the book at path, with its seat given Allowed by the test itself.
+    /// </summary>
+    public static MainForm Window(string path, bool paid = false)
+    {
+        var form = new MainForm();
+        Get<Seat>(form, "seat").Allowed = paid;
+        if (path != null)
+        {
+            Set(form, "book", PdfBook.Open(path, null));
+            Call(form, "ShowPage", 0);
+        }
+        return form;
+    }
+
+    public static string Status(MainForm form) => Get<Label>(form, "status").Text;
+}

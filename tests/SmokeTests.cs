@@ -1,7 +1,0 @@
-namespace VelviVel.Tests;
-
-public class SmokeTests
-{
-    [Fact]
-    public void CheckRuns() => PdfCheck.Run();
-}
