@@ -1,0 +1,80 @@
+namespace VelviVel.Tests;
+
+public class WindowTests
+{
+    [Fact]
+    public void OpenReadsPlainAndEncryptedFilesAndRefusesOthers()
+    {
+        using (var book = PdfBook.Open(Help.Pdf("Plain text"), null)) Assert.Contains("Plain text", book.PageText(0));
+        var secured = Help.Temp("secured.pdf");
+        using (var book = PdfBook.Open(Help.Pdf("Locked text"), null)) { book.UserPassword = "pw"; book.Save(secured); }
+        Assert.True(PdfFile.IsEncrypted(secured));
+        using (var book = PdfBook.Open(secured, "pw")) Assert.Contains("Locked text", book.PageText(0));
+        Assert.Throws<InvalidDataException>(() => PdfBook.Open(secured, "bad"));
+        var text = Help.Temp("notes.pdf");
+        File.WriteAllText(text, "this is no PDF at all, only some text");
+        Assert.False(PdfFile.IsEncrypted(text));
+        Assert.ThrowsAny<Exception>(() => PdfBook.Open(text, null));
+    }
+
+    [Fact]
+    public void PageTakesTheImageSizeAndClicksMapToPagePoints()
+    {
+        using var form = Help.Window(Help.Pdf("View"));
+        var page = Help.Get<PictureBox>(form, "page");
+        Assert.Equal(page.Image.Size, page.Size);
+        // 110 dpi: an A4 page is 595 x 842 points, 909 x 1286 pixels.
+        Assert.Equal(909, page.Width);
+        var point = (PointF)Help.Call(form, "ToPdf", new Point(page.Width / 2, page.Height / 4));
+        Assert.InRange(point.X, 296, 299);
+        Assert.InRange(point.Y, 630, 633);
+    }
+
+    [Fact]
+    public void PrevAndNextStayInTheBookAndZoomStaysBetween60And240()
+    {
+        using var form = Help.Window(Help.Pdf("One", "Two"));
+        Help.Click(form, "prev");
+        Assert.Equal(0, Help.Get<int>(form, "index"));
+        Help.Click(form, "next");
+        Help.Click(form, "next");
+        Assert.Equal(1, Help.Get<int>(form, "index"));
+        Assert.Equal(Lang.T("pageLabel") + " 2 / 2", Help.Status(form));
+        for (var i = 0; i < 10; i++) Help.Click(form, "zoomIn");
+        Assert.Equal(240, Help.Get<int>(form, "zoom"));
+        Assert.Equal(1983, Help.Get<PictureBox>(form, "page").Width);
+        for (var i = 0; i < 10; i++) Help.Click(form, "zoomOut");
+        Assert.Equal(60, Help.Get<int>(form, "zoom"));
+    }
+
+    [Fact]
+    public void SearchFindsTheNextPageWrappingRound()
+    {
+        using var form = Help.Window(Help.Pdf("apple", "banana", "apple pie"));
+        var box = Help.Get<TextBox>(form, "search");
+        box.Text = "APPLE";
+        Help.Click(form, "search");
+        Assert.Equal(2, Help.Get<int>(form, "index"));
+        Help.Click(form, "search");
+        Assert.Equal(0, Help.Get<int>(form, "index"));
+        box.Text = "cherry";
+        Help.Click(form, "search");
+        Assert.Equal(Lang.T("noText"), Help.Status(form));
+        box.Text = "  ";
+        Help.Click(form, "next");
+        Help.Click(form, "search");
+        Assert.Equal(1, Help.Get<int>(form, "index"));
+    }
+
+    [Fact]
+    public void StatusNamesTheSignerOfASignedFile()
+    {
+        var pfx = Help.Temp("status.pfx");
+        PdfSign.MakeCert(pfx, "pw", "Bo Signer");
+        var path = Help.Temp("signed.pdf");
+        using (var book = PdfBook.Open(Help.Pdf("Signed"), null)) { book.CertPath = pfx; book.CertPassword = "pw"; book.Save(path); }
+        using var form = Help.Window(path);
+        Help.Call(form, "ApplyText");
+        Assert.EndsWith(Lang.T("signedBy") + " Bo Signer", Help.Status(form));
+    }
+}
