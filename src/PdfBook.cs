@@ -206,9 +206,7 @@ internal sealed class PdfBook : IDisposable
         // Invalid or equal indices are ignored silently. The target index counts after removal, so
         // moving 0 to 2 in a 3-page book makes the first page last.
         if (from == to || from < 0 || to < 0 || from >= Doc.PageCount || to >= Doc.PageCount) return;
-        var page = Doc.Pages[from];
-        Doc.Pages.RemoveAt(from);
-        Doc.Pages.Insert(to, page);
+        Doc.Pages.MovePage(from, to);
         Dirty = true;
         fresh = false;
     }

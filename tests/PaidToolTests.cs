@@ -1,0 +1,160 @@
+using System.IO.Compression;
+using DocumentFormat.OpenXml.Packaging;
+
+namespace VelviVel.Tests;
+
+/// <summary>
+/// The paid tools, behind the seat check: each test's own MainForm is given Allowed, or the tool
+/// runs through the PdfBook, PdfOffice and PdfSign calls that MainForm makes.
+/// </summary>
+public class PaidToolTests
+{
+    static void Click(MainForm form, int x, int y) => Help.Call(form, "PageClick", null, new MouseEventArgs(MouseButtons.Left, 1, x, y, 0));
+
+    [Fact]
+    public void SaveWritesTheSourceOrAChosenPath()
+    {
+        var path = Help.Pdf("Before");
+        using (var book = PdfBook.Open(path, null)) { book.DrawText(0, 72, 600, "After", 14); Assert.True(book.Dirty); book.Save(book.Source); Assert.False(book.Dirty); }
+        using (var book = PdfBook.Open(path, null)) Assert.Contains("After", book.PageText(0));
+        using var created = PdfBook.Create();
+        Assert.Equal(1, created.PageCount);
+        Assert.Equal((595.0, 842.0), (created.Doc.Pages[0].Width.Point, created.Doc.Pages[0].Height.Point));
+        var chosen = Help.Temp("new.pdf");
+        created.Save(chosen);
+        Assert.Equal(chosen, created.Source);
+    }
+
+    [Fact]
+    public void TextCommentAndStampLandWhereThePageWasClicked()
+    {
+        using var form = Help.Window(Help.Pdf("Base"), paid: true);
+        var book = Help.Get<PdfBook>(form, "book");
+        var point = (PointF)Help.Call(form, "ToPdf", new Point(300, 600));
+        book.DrawText(0, point.X, point.Y, "Typed", 14);
+        book.Comment(0, 72, 200, "Noted");
+        book.Stamp(0, 300, 200, "Approved");
+        var typed = book.Words(0).Single(word => word.Text == "Typed");
+        Assert.InRange(typed.Left, point.X - 1, point.X + 4);
+        Assert.InRange(typed.Top, point.Y - 6, point.Y + 1);
+        Assert.Contains("Noted", book.PageText(0));
+        Assert.Contains("Approved", book.PageText(0));
+    }
+
+    [Fact]
+    public void ChangeTextCoversTheOldWordAndDrawsTheNewOneWhereItStood()
+    {
+        using var book = PdfBook.Open(Help.Pdf("Oldwordlong"), null);
+        var old = book.Words(0).Single();
+        Assert.True(book.Replace(0, old, "i"));
+        Assert.False(book.Replace(0, old, " "));
+        var word = book.Words(0).Single(item => item.Text == "i");
+        Assert.InRange(word.Left, old.Left - 1, old.Left + 3);
+        Assert.InRange(word.Top, old.Bottom, old.Top + 3);
+        // The old word is under a white box: the right half of where it stood renders white.
+        using var image = book.Render(0, 72);
+        for (var x = (int)((old.Left + old.Right) / 2); x < (int)old.Right; x++)
+            for (var y = (int)(842 - old.Top + 2); y < (int)(842 - old.Bottom - 2); y++)
+                Assert.Equal(Color.White.ToArgb(), image.GetPixel(x, y).ToArgb());
+    }
+
+    [Fact]
+    public void ImageIsDrawnOnThePage()
+    {
+        var png = Help.Temp("dot.png");
+        using (var bitmap = new Bitmap(40, 30)) { using (var g = Graphics.FromImage(bitmap)) g.Clear(Color.Red); bitmap.Save(png, System.Drawing.Imaging.ImageFormat.Png); }
+        using var book = PdfBook.Open(Help.Pdf("Picture"), null);
+        book.DrawImage(0, png, 100, 300, 180, 120);
+        using var image = book.Render(0, 72);
+        var pixel = image.GetPixel(190, 842 - 360);
+        Assert.True(pixel.R > 200 && pixel.G < 60, pixel.ToString());
+    }
+
+    [Fact]
+    public void MeasureTakesTwoClicksThenDisarms()
+    {
+        using var form = Help.Window(Help.Pdf("Ruler"), paid: true);
+        Help.Click(form, "measure");
+        Assert.Equal("measure", Help.Get<string>(form, "mode"));
+        Click(form, 0, 0);
+        // 110 dpi: 220 pixels are 144 points.
+        Click(form, 220, 0);
+        Assert.Equal(144.0.ToString("0.0") + " pt · " + 2.0.ToString("0.00") + " in · " + 50.8.ToString("0.0") + " mm", Help.Status(form));
+        Assert.Equal("", Help.Get<string>(form, "mode"));
+    }
+
+    [Fact]
+    public void PagesRotateMoveAddAndDeleteButNeverTheLast()
+    {
+        using var book = PdfBook.Open(Help.Pdf("First", "Second"), null);
+        book.Move(0, 1);
+        Assert.Contains("First", book.PageText(1));
+        book.Move(1, 0);
+        Assert.Contains("First", book.PageText(0));
+        book.Rotate(0, 90);
+        Assert.Equal(90, book.Doc.Pages[0].Rotate);
+        book.AddBlank();
+        Assert.Equal(3, book.PageCount);
+        book.Delete(2);
+        book.Delete(1);
+        Assert.Equal("pdf-last-page", Assert.Throws<InvalidDataException>(() => book.Delete(0)).Message);
+        var saved = Help.Temp("pages.pdf");
+        book.Save(saved);
+        using var back = PdfBook.Open(saved, null);
+        Assert.Equal(1, back.PageCount);
+        Assert.Equal(90, back.Doc.Pages[0].Rotate);
+    }
+
+    [Fact]
+    public void SignIsAppliedWhenSaved()
+    {
+        var pfx = Help.Temp("paid.pfx");
+        PdfSign.MakeCert(pfx, "pw", "Cy Signer");
+        var path = Help.Temp("signed.pdf");
+        using (var book = PdfBook.Open(Help.Pdf("To sign"), null)) { book.CertPath = pfx; book.CertPassword = "pw"; book.Save(path); Assert.Equal("Cy Signer", book.Signer); }
+        Assert.True(PdfSign.TryVerify(path, null, out var name));
+        Assert.Equal("Cy Signer", name);
+        // A changed byte inside the signed range breaks the signature.
+        var bytes = File.ReadAllBytes(path);
+        bytes[20] ^= 1;
+        File.WriteAllBytes(path, bytes);
+        Assert.False(PdfSign.TryVerify(path, null, out _));
+    }
+
+    [Fact]
+    public void CombineAppendsAndCompareListsTheDifferingPages()
+    {
+        var other = Help.Pdf("Alpha", "Beta");
+        using var book = PdfBook.Open(Help.Pdf("Alpha", "Gamma"), null);
+        using (var same = PdfBook.Open(Help.Pdf("Alpha", "Gamma"), null)) Assert.Equal("", PdfBook.Compare(book, same));
+        using (var right = PdfBook.Open(other, null)) Assert.Equal("Page 2\n- Gamma\n+ Beta", PdfBook.Compare(book, right));
+        book.Import(other, null);
+        Assert.Equal(4, book.PageCount);
+        Assert.Contains("Beta", book.PageText(3));
+    }
+
+    [Fact]
+    public void ExportWritesWordExcelAndPowerPoint()
+    {
+        using var book = PdfBook.Open(Help.Pdf("Exported words", "More"), null);
+        string docx = Help.Temp("out.docx"), xlsx = Help.Temp("out.xlsx"), pptx = Help.Temp("out.pptx");
+        PdfOffice.Word(book, docx);
+        PdfOffice.Excel(book, xlsx);
+        PdfOffice.PowerPoint(book, pptx);
+        using (var word = WordprocessingDocument.Open(docx, false)) Assert.Contains("Exported words", word.MainDocumentPart!.Document.Body!.InnerText);
+        using (var excel = SpreadsheetDocument.Open(xlsx, false)) Assert.Contains("Exported words", excel.WorkbookPart!.WorksheetParts.Single().Worksheet.InnerText);
+        using var slides = PresentationDocument.Open(pptx, false);
+        Assert.Equal(2, slides.PresentationPart!.SlideParts.Count());
+        Assert.All(slides.PresentationPart.SlideParts, slide => Assert.Single(slide.ImageParts));
+    }
+
+    [Fact]
+    public void ShareSavesFirstThenPutsTheFileOnTheClipboard()
+    {
+        var path = Help.Pdf("Shared");
+        using var form = Help.Window(path, paid: true);
+        Help.Click(form, "share");
+        Assert.Equal(Lang.T("shareDone"), Help.Status(form));
+        Assert.Equal(path, Clipboard.GetFileDropList().Cast<string>().Single());
+    }
+}
