@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Runtime.CompilerServices;
 using System.Text;
 
 namespace VelviVel;
@@ -7,6 +6,8 @@ namespace VelviVel;
 internal sealed class PdfScan(byte[] data)
 {
     public int Index;
+    // Arrays and dictionaries nested deeper than this are refused before the stack runs out.
+    private int depth;
 
     public void Skip()
     {
@@ -96,7 +97,6 @@ internal sealed class PdfScan(byte[] data)
 
     public PdfNode ParseValue()
     {
-        try { RuntimeHelpers.EnsureSufficientExecutionStack(); } catch (InsufficientExecutionStackException) { throw new InvalidDataException("pdf-depth"); }
         Skip();
         if (Index >= data.Length) throw new InvalidDataException("pdf-end");
         var value = data[Index];
@@ -201,6 +201,7 @@ internal sealed class PdfScan(byte[] data)
 
     private PdfArray ReadArray()
     {
+        if (++depth > 512) throw new InvalidDataException("pdf-depth");
         Index++;
         var array = new PdfArray();
         while (true)
@@ -209,11 +210,13 @@ internal sealed class PdfScan(byte[] data)
             if (Index < data.Length && data[Index] == (byte)']') { Index++; break; }
             array.Items.Add(ParseValue());
         }
+        depth--;
         return array;
     }
 
     private PdfDict ReadDict()
     {
+        if (++depth > 512) throw new InvalidDataException("pdf-depth");
         Index += 2;
         var dict = new PdfDict();
         while (true)
@@ -223,6 +226,7 @@ internal sealed class PdfScan(byte[] data)
             if (ParseValue() is not PdfName key) throw new InvalidDataException("pdf-key");
             dict.Items.Add((key.Name, ParseValue()));
         }
+        depth--;
         return dict;
     }
 }

@@ -36,11 +36,24 @@ internal sealed class CertificateRequest(string subjectName, RSA key, HashAlgori
         var certificate = generator.Generate(new Asn1SignatureFactory(hashAlgorithm.Name + "WITHRSA", pair.Private, random));
         // The certificate and its key travel through a PKCS#12 blob, which X509Certificate2 reads.
         var store = new Pkcs12StoreBuilder().Build();
-        var entry = new X509CertificateEntry(certificate);
-        store.SetKeyEntry("key", new AsymmetricKeyEntry(pair.Private), [entry]);
+        store.SetKeyEntry("key", new AsymmetricKeyEntry(pair.Private), [new X509CertificateEntry(certificate)]);
+        byte[] Pfx(string password)
+        {
+            using var blob = new IO.MemoryStream();
+            store.Save(blob, (password ?? "").ToCharArray(), random);
+            return blob.ToArray();
+        }
         var secret = Convert.ToBase64String(RandomNumberGenerator.GetBytes(12));
-        using var blob = new IO.MemoryStream();
-        store.Save(blob, secret.ToCharArray(), random);
-        return new X509Certificate2(blob.ToArray(), secret, X509KeyStorageFlags.Exportable);
+        return new Exported(Pfx(secret), secret, Pfx);
+    }
+
+    /// <summary>
+    /// Mono's own PFX export can write a key part with a leading zero byte, which its import then
+    /// refuses, so the certificate exports its PFX through BouncyCastle.
+    /// </summary>
+    private sealed class Exported(byte[] pfx, string secret, Func<string, byte[]> export) : X509Certificate2(pfx, secret, X509KeyStorageFlags.Exportable)
+    {
+        public override byte[] Export(X509ContentType contentType, string password) =>
+            contentType == X509ContentType.Pfx ? export(password) : base.Export(contentType, password);
     }
 }

@@ -67,6 +67,41 @@ public class WindowTests
     }
 
     [Fact]
+    public void PrintSendsTheCurrentPageToThePrinter()
+    {
+        // .ci/run gives the machine cups-pdf as its default printer; it writes each job to ~/PDF.
+        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "PDF");
+        Directory.CreateDirectory(folder);
+        var before = Directory.GetFiles(folder);
+        using var form = Help.Window(Help.Pdf("One", "Two"));
+        Help.Click(form, "next");
+        using var timer = new System.Windows.Forms.Timer { Interval = 500 };
+        timer.Tick += (_, _) =>
+        {
+            var dialog = Application.OpenForms.Cast<Form>().LastOrDefault(open => open != form);
+            if (dialog == null) return;
+            timer.Stop();
+            Buttons(dialog).First(button => button.Text == "OK").PerformClick();
+        };
+        timer.Start();
+        Help.Click(form, "print");
+        string printed = null;
+        for (var i = 0; i < 100 && printed == null; i++)
+        {
+            Thread.Sleep(300);
+            printed = Directory.GetFiles(folder).Except(before).FirstOrDefault();
+        }
+        Assert.NotNull(printed);
+        Thread.Sleep(1000);
+        using var copy = UglyToad.PdfPig.PdfDocument.Open(printed);
+        Assert.Equal(1, copy.NumberOfPages);
+        Assert.NotEmpty(copy.GetPage(1).GetImages());
+    }
+
+    static IEnumerable<Button> Buttons(Control parent) =>
+        parent.Controls.Cast<Control>().SelectMany(child => child is Button button ? [button] : Buttons(child));
+
+    [Fact]
     public void StatusNamesTheSignerOfASignedFile()
     {
         var pfx = Help.Temp("status.pfx");
