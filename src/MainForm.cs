@@ -229,7 +229,7 @@ sealed class MainForm : Form
         void Button(string key, Action action)
         {
             Button button = new() { Text = Lang.T(key), AutoSize = true };
-            button.Click += (_, _) => { action(); ShowPage(index); };
+            button.Click += (_, _) => { try { action(); ShowPage(index); } catch (InvalidDataException) { status.Text = Lang.T("lastPage"); } };
             stack.Controls.Add(button);
         }
         Button("rotate", () => book!.Rotate(index, 90));
@@ -238,9 +238,9 @@ sealed class MainForm : Form
         Button("moveUp", () => { int next = Math.Max(0, index - 1); book!.Move(index, next); index = next; });
         Button("moveDown", () => { int next = Math.Min(book!.PageCount - 1, index + 1); book!.Move(index, next); index = next; });
         Button("blankPage", () => book!.AddBlank());
-        // Delete is expected to throw when removing the last remaining page. The index is then
-        // pulled back so it stays within the shorter book.
-        Button("deletePage", () => { try { book!.Delete(index); index = Math.Min(index, book.PageCount - 1); } catch { status.Text = Lang.T("lastPage"); } });
+        // Delete throws when removing the last remaining page, and the button then shows lastPage
+        // rather than the page. Otherwise the index is pulled back so it stays within the shorter book.
+        Button("deletePage", () => { book!.Delete(index); index = Math.Min(index, book.PageCount - 1); });
         sheet.Controls.Add(stack);
         sheet.ShowDialog(this);
     }

@@ -71,4 +71,39 @@ internal static class Help
     }
 
     public static string Status(MainForm form) => Get<Label>(form, "status").Text;
+
+    /// <summary>
+    /// Runs a handler and answers the dialogs it opens, one step for each in turn, from a timer that
+    /// ticks inside their modal loops.
+    /// </summary>
+    public static void Answer(Form main, Action handler, params Action<Form>[] steps)
+    {
+        var queue = new Queue<Action<Form>>(steps);
+        Form last = null;
+        using var timer = new System.Windows.Forms.Timer { Interval = 200 };
+        timer.Tick += (_, _) =>
+        {
+            var dialog = Application.OpenForms.Cast<Form>().LastOrDefault(open => open != main && open.Visible);
+            if (dialog == null || dialog == last || queue.Count == 0) return;
+            last = dialog;
+            dialog.VisibleChanged += (_, _) => last = null;
+            queue.Dequeue()(dialog);
+        };
+        timer.Start();
+        handler();
+        Assert.Empty(queue);
+    }
+
+    public static IEnumerable<T> All<T>(Control parent) where T : Control =>
+        parent.Controls.Cast<Control>().SelectMany(child => child is T found ? [found] : All<T>(child));
+
+    /// <summary>
+    /// Types the texts into a dialog's text boxes in order, then clicks its button with that text.
+    /// </summary>
+    public static Action<Form> Fill(string button, params string[] texts) => dialog =>
+    {
+        var boxes = All<TextBox>(dialog).Where(box => box.Visible).ToList();
+        for (var i = 0; i < texts.Length; i++) boxes[i].Text = texts[i];
+        All<Button>(dialog).First(item => item.Text == button).PerformClick();
+    };
 }

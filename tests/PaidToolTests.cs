@@ -122,6 +122,42 @@ public class PaidToolTests
     }
 
     [Fact]
+    public void PagesDialogRefusesToDeleteTheLastPage()
+    {
+        using var form = Help.Window(Help.Pdf("Only", "Other"), paid: true);
+        Action<Form> press(string key) => dialog => { Help.All<Button>(dialog).First(button => button.Text == Lang.T(key)).PerformClick(); dialog.Close(); };
+        Help.Answer(form, () => Help.Click(form, "pages"), press("deletePage"));
+        Assert.EndsWith(Lang.T("pageLabel") + " 1 / 1", Help.Status(form));
+        Help.Answer(form, () => Help.Click(form, "pages"), press("deletePage"));
+        Assert.Equal(Lang.T("lastPage"), Help.Status(form));
+    }
+
+    [Fact]
+    public void SecureAndSignThroughTheirDialogsApplyWhenSaved()
+    {
+        var path = Help.Pdf("Guarded");
+        var pfx = Help.Temp("dialog.pfx");
+        PdfSign.MakeCert(pfx, "cert-pw", "Di Signer");
+        using var form = Help.Window(path, paid: true);
+        string shown = null;
+        Action<Form> sensitive = dialog => { Help.All<CheckBox>(dialog).Single(box => box.Text == Lang.T("sensitive")).Checked = true; Help.Fill(Lang.T("save"), "user-pw")(dialog); };
+        Help.Answer(form, () => Help.Click(form, "secure"), sensitive, dialog => { shown = Help.Get<string>(dialog, "msgbox_text"); dialog.Close(); });
+        var book = Help.Get<PdfBook>(form, "book");
+        // "Sensitive" unticks every permission and, with no owner password given, makes one.
+        Assert.StartsWith("own-", book.OwnerPassword);
+        Assert.EndsWith(book.OwnerPassword, shown);
+        Assert.False(book.AllowPrint || book.AllowCopy || book.AllowEdit);
+        Action<Form> pick = dialog => { Help.All<ComboBox>(dialog).First(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = pfx; Help.All<Button>(dialog).First(button => button.Text == "Open").PerformClick(); };
+        Help.Answer(form, () => Help.Click(form, "sign"), pick, Help.Fill("OK", "cert-pw"));
+        Help.Click(form, "save");
+        Help.Call(form, "ApplyText");
+        Assert.EndsWith(Lang.T("signedBy") + " Di Signer", Help.Status(form));
+        Assert.Contains("print high resolution: not allowed", Help.Run("qpdf", $"--show-encryption --password={book.OwnerPassword} \"{path}\"").Output);
+        Assert.True(PdfSign.TryVerify(path, "user-pw", out var name));
+        Assert.Equal("Di Signer", name);
+    }
+
+    [Fact]
     public void CombineAppendsAndCompareListsTheDifferingPages()
     {
         var other = Help.Pdf("Alpha", "Beta");

@@ -74,6 +74,23 @@ public class SeatTests : IClassFixture<SeatService>
     }
 
     [Fact]
+    public void LoginButtonRunsTheCodeRoundAndPaidToolsStayLocked()
+    {
+        File.Delete(Path.Combine(Lang.Folder(), "session.json"));
+        using var form = Help.Window(Help.Pdf("Locked"));
+        Help.Answer(form, () => Help.Click(form, "login"), Help.Fill(Lang.T("signIn"), "dee", "pw"), Help.Fill(Lang.T("signIn"), "dee", "pw", "424242"));
+        Assert.Equal(Lang.T("needSeat"), Help.Status(form));
+        string shown = null;
+        Help.Answer(form, () => Help.Click(form, "login"), dialog => { shown = Help.Get<string>(dialog, "msgbox_text"); dialog.Close(); });
+        Assert.Equal(Lang.T("signKept"), shown);
+        using (var again = Help.Window(null)) Assert.Equal("dee", Help.Get<Seat>(again, "seat").Name);
+        // A paid tool without a seat: the sign-in question, then needSeat, and nothing is armed.
+        Help.Answer(form, () => Help.Click(form, "stamp"), dialog => dialog.Close());
+        Assert.Equal(Lang.T("needSeat"), Help.Status(form));
+        Assert.Equal("", Help.Get<string>(form, "mode"));
+    }
+
+    [Fact]
     public async Task UnreachableServiceIsBusy()
     {
         Environment.SetEnvironmentVariable("VELVIVEL_SEAT_URL", "http://127.0.0.1:9");

@@ -3,21 +3,6 @@ namespace VelviVel.Tests;
 public class WindowTests
 {
     [Fact]
-    public void OpenReadsPlainAndEncryptedFilesAndRefusesOthers()
-    {
-        using (var book = PdfBook.Open(Help.Pdf("Plain text"), null)) Assert.Contains("Plain text", book.PageText(0));
-        var secured = Help.Temp("secured.pdf");
-        using (var book = PdfBook.Open(Help.Pdf("Locked text"), null)) { book.UserPassword = "pw"; book.Save(secured); }
-        Assert.True(PdfFile.IsEncrypted(secured));
-        using (var book = PdfBook.Open(secured, "pw")) Assert.Contains("Locked text", book.PageText(0));
-        Assert.Throws<InvalidDataException>(() => PdfBook.Open(secured, "bad"));
-        var text = Help.Temp("notes.pdf");
-        File.WriteAllText(text, "this is no PDF at all, only some text");
-        Assert.False(PdfFile.IsEncrypted(text));
-        Assert.ThrowsAny<Exception>(() => PdfBook.Open(text, null));
-    }
-
-    [Fact]
     public void PageTakesTheImageSizeAndClicksMapToPagePoints()
     {
         using var form = Help.Window(Help.Pdf("View"));
@@ -75,16 +60,7 @@ public class WindowTests
         var before = Directory.GetFiles(folder);
         using var form = Help.Window(Help.Pdf("One", "Two"));
         Help.Click(form, "next");
-        using var timer = new System.Windows.Forms.Timer { Interval = 500 };
-        timer.Tick += (_, _) =>
-        {
-            var dialog = Application.OpenForms.Cast<Form>().LastOrDefault(open => open != form);
-            if (dialog == null) return;
-            timer.Stop();
-            Buttons(dialog).First(button => button.Text == "OK").PerformClick();
-        };
-        timer.Start();
-        Help.Click(form, "print");
+        Help.Answer(form, () => Help.Click(form, "print"), Help.Fill("OK"));
         string printed = null;
         for (var i = 0; i < 100 && printed == null; i++)
         {
@@ -98,9 +74,6 @@ public class WindowTests
         Assert.NotEmpty(copy.GetPage(1).GetImages());
     }
 
-    static IEnumerable<Button> Buttons(Control parent) =>
-        parent.Controls.Cast<Control>().SelectMany(child => child is Button button ? [button] : Buttons(child));
-
     [Fact]
     public void StatusNamesTheSignerOfASignedFile()
     {
@@ -111,5 +84,37 @@ public class WindowTests
         using var form = Help.Window(path);
         Help.Call(form, "ApplyText");
         Assert.EndsWith(Lang.T("signedBy") + " Bo Signer", Help.Status(form));
+    }
+}
+
+public class DialogTests
+{
+    [Fact]
+    public void OpenAsksThePasswordAndTellsAWrongOneFromAFileThatIsNoPdf()
+    {
+        var secured = Help.Temp("open.pdf");
+        using (var book = PdfBook.Open(Help.Pdf("Opened"), null)) { book.UserPassword = "pw"; book.Save(secured); }
+        using var form = Help.Window(null);
+        Action<Form> pick(string path) => dialog => { Help.All<ComboBox>(dialog).First(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = path; Help.All<Button>(dialog).First(button => button.Text == "Open").PerformClick(); };
+        Help.Answer(form, () => Help.Click(form, "open"), pick(secured), Help.Fill("OK", "bad"));
+        Assert.Equal(Lang.T("wrongPassword"), Help.Status(form));
+        Help.Answer(form, () => Help.Click(form, "open"), pick(secured), Help.Fill("OK", "pw"));
+        Assert.Equal(Lang.T("pageLabel") + " 1 / 1", Help.Status(form));
+        Help.Answer(form, () => Help.Click(form, "open"), pick(Help.Pdf("One", "Two")));
+        Assert.Equal(Lang.T("pageLabel") + " 1 / 2", Help.Status(form));
+        var text = Help.Temp("notes.pdf");
+        File.WriteAllText(text, "no PDF here, only some words");
+        Help.Answer(form, () => Help.Click(form, "open"), pick(text));
+        Assert.Equal(Lang.T("readFail"), Help.Status(form));
+    }
+
+    [Fact]
+    public void AboutShowsTheAboutText()
+    {
+        using var form = Help.Window(null);
+        string shown = null;
+        Help.Answer(form, () => Help.Click(form, "about"), dialog => { shown = Help.Get<string>(dialog, "msgbox_text"); dialog.Close(); });
+        // Mono's message box keeps its text in msgbox_text.
+        Assert.Equal(Lang.T("aboutBody"), shown);
     }
 }
