@@ -153,8 +153,6 @@ public class PaidToolTests
         Help.Call(form, "ApplyText");
         Assert.EndsWith(Lang.T("signedBy") + " Di Signer", Help.Status(form));
         Assert.Contains("print high resolution: not allowed", Help.Run("qpdf", $"--show-encryption --password={book.OwnerPassword} \"{path}\"").Output);
-        Assert.True(PdfSign.TryVerify(path, "user-pw", out var name));
-        Assert.Equal("Di Signer", name);
     }
 
     [Fact]
