@@ -29,16 +29,14 @@ internal static class PdfAes
         // hashes also take the 48 bytes of U.
         var userSalt = RandomNumberGenerator.GetBytes(16);
         var u = Hash(user, Slice(userSalt, 0, 8), []).Concat(userSalt).ToArray();
-        var ue = Cipher(Hash(user, Slice(userSalt, 8, userSalt.Length), []), key, CipherMode.CBC, true);
+        var ue = Cipher(Hash(user, Slice(userSalt, 8, 16), []), key, CipherMode.CBC, true);
         var ownerSalt = RandomNumberGenerator.GetBytes(16);
         var o = Hash(owner, Slice(ownerSalt, 0, 8), u).Concat(ownerSalt).ToArray();
-        var oe = Cipher(Hash(owner, Slice(ownerSalt, 8, ownerSalt.Length), u), key, CipherMode.CBC, true);
+        var oe = Cipher(Hash(owner, Slice(ownerSalt, 8, 16), u), key, CipherMode.CBC, true);
         // Perms (Algorithm 10): P low-order first, 0xFF bytes, 'T' for encrypted metadata, "adb",
         // then four random bytes, encrypted with the file key.
         var perms = new byte[16];
-        BitConverter.GetBytes((long)permissions).CopyTo(perms, 0);
-        if (!BitConverter.IsLittleEndian) Array.Reverse(perms, 0, 8);
-        for (var i = 4; i < 8; i++) perms[i] = 0xFF;
+        for (var i = 0; i < 8; i++) perms[i] = i < 4 ? (byte)(permissions >> (8 * i)) : (byte)0xFF;
         Encoding.ASCII.GetBytes("Tadb").CopyTo(perms, 8);
         RandomNumberGenerator.GetBytes(4).CopyTo(perms, 12);
         var filter = new PdfDict();
@@ -120,7 +118,7 @@ internal static class PdfAes
     {
         var end = packed.Length;
         while (end > 0 && packed[end - 1] == 0) end--;
-        end = Math.Min(packed.Length, (end + 15) / 16 * 16);
+        end = Math.Min(packed.Length - packed.Length % 16, (end + 15) / 16 * 16);
         if (end < 32) return [];
         using var aes = Make(key, CipherMode.CBC, PaddingMode.None);
         aes.IV = Slice(packed, 0, 16);
