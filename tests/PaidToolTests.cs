@@ -26,27 +26,39 @@ public class PaidToolTests
     }
 
     [Fact]
-    public void TextCommentAndStampLandWhereThePageWasClicked()
+    public void TextFillCommentAndStampLandWhereThePageWasClicked()
     {
         using var form = Help.Window(Help.Pdf("Base"), paid: true);
         var book = Help.Get<PdfBook>(form, "book");
         var point = (PointF)Help.Call(form, "ToPdf", new Point(300, 600));
-        book.DrawText(0, point.X, point.Y, "Typed", 14);
-        book.Comment(0, 72, 200, "Noted");
-        book.Stamp(0, 300, 200, "Approved");
+        void Place(string tool, int x, int y, params string[] typed)
+        {
+            Help.Click(form, tool);
+            Help.Answer(form, () => Click(form, x, y), Help.Fill("OK", typed));
+            Assert.Equal("", Help.Get<string>(form, "mode"));
+        }
+        Place("addText", 300, 600, "Typed");
+        Place("fill", 300, 900, "Filled");
+        Place("comment", 100, 1100, "Noted");
+        Place("stamp", 500, 1100);
         var typed = book.Words(0).Single(word => word.Text == "Typed");
         Assert.InRange(typed.Left, point.X - 1, point.X + 4);
         Assert.InRange(typed.Top, point.Y - 6, point.Y + 1);
+        Assert.Contains("Filled", book.PageText(0));
         Assert.Contains("Noted", book.PageText(0));
-        Assert.Contains("Approved", book.PageText(0));
+        // A stamp starts with "VelviVel" filled in.
+        Assert.Contains("VelviVel", book.PageText(0));
     }
 
     [Fact]
     public void ChangeTextCoversTheOldWordAndDrawsTheNewOneWhereItStood()
     {
-        using var book = PdfBook.Open(Help.Pdf("Oldwordlong"), null);
+        using var form = Help.Window(Help.Pdf("Oldwordlong"), paid: true);
+        var book = Help.Get<PdfBook>(form, "book");
         var old = book.Words(0).Single();
-        Assert.True(book.Replace(0, old, "i"));
+        Help.Click(form, "changeText");
+        // 110 dpi: a PDF point is 110 / 72 pixels, and y counts down from the page's top.
+        Help.Answer(form, () => Click(form, (int)((old.Left + 5) * 110 / 72), (int)((842 - (old.Bottom + old.Top) / 2) * 110 / 72)), Help.Fill("OK", "i"));
         Assert.False(book.Replace(0, old, " "));
         var word = book.Words(0).Single(item => item.Text == "i");
         Assert.InRange(word.Left, old.Left - 1, old.Left + 3);
