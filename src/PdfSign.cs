@@ -224,9 +224,10 @@ internal static class PdfSign
                     && PdfAes.Unlock(enc, password, out var key2))
                 { unlock = key2; }
             }
-            // ก้อนที่ห่อไว้ไม่ขึ้นต้น 0x30 (CMS DER ขึ้นต้น 0x30)
+            // A packed blob begins with its random IV, which can start with 0x30 as CMS DER does,
+            // so it is unpacked unless it reads as CMS as it stands.
             if (unlock != null && blob.Length >= 32 && blob.Length % 16 == 0
-                && blob[0] != 0x30)
+                && !IsCms(blob))
             { blob = PdfAes.Unpack(unlock, blob); }
             var covered = new byte[ranges[1] + ranges[3]];
             Buffer.BlockCopy(data, ranges[0], covered, 0, ranges[1]);
@@ -243,6 +244,12 @@ internal static class PdfSign
         {
             return false;
         }
+    }
+
+    static bool IsCms(byte[] blob)
+    {
+        try { new SignedCms().Decode(blob); return true; }
+        catch (Exception) { return false; }
     }
 
     /// <summary>page แรก (ใน document order ตาม /Kids)</summary>
