@@ -61,17 +61,20 @@ public class WindowTests
         using var form = Help.Window(Help.Pdf("One", "Two"));
         Help.Click(form, "next");
         Help.Answer(form, () => Help.Click(form, "print"), Help.Fill("OK"));
-        string printed = null;
-        for (var i = 0; i < 100 && printed == null; i++)
+        // The spooler writes the file a while later; it is read once it is whole.
+        int pages = 0, images = 0;
+        for (var i = 0; i < 100 && pages == 0; i++)
         {
             Thread.Sleep(300);
-            printed = Directory.GetFiles(folder).Except(before).FirstOrDefault();
+            try
+            {
+                using var copy = UglyToad.PdfPig.PdfDocument.Open(Directory.GetFiles(folder).Except(before).Single());
+                (pages, images) = (copy.NumberOfPages, copy.GetPage(1).GetImages().Count());
+            }
+            catch (Exception) { }
         }
-        Assert.NotNull(printed);
-        Thread.Sleep(1000);
-        using var copy = UglyToad.PdfPig.PdfDocument.Open(printed);
-        Assert.Equal(1, copy.NumberOfPages);
-        Assert.NotEmpty(copy.GetPage(1).GetImages());
+        Assert.Equal(1, pages);
+        Assert.NotEqual(0, images);
     }
 
     [Fact]
