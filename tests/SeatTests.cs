@@ -76,6 +76,7 @@ public class SeatTests : IClassFixture<SeatService>
     [Fact]
     public void LoginButtonRunsTheCodeRoundAndPaidToolsStayLocked()
     {
+        Directory.CreateDirectory(Lang.Folder());
         File.Delete(Path.Combine(Lang.Folder(), "session.json"));
         using var form = Help.Window(Help.Pdf("Locked"));
         Help.Answer(form, () => Help.Click(form, "login"), Help.Fill(Lang.T("signIn"), "dee", "pw"), Help.Fill(Lang.T("signIn"), "dee", "pw", "424242"));
