@@ -33,6 +33,16 @@ internal static class Help
         return path;
     }
 
+    /// <summary>
+    /// The checkout's top folder, the one that holds stubs/.
+    /// </summary>
+    public static string Root()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root.TrimEnd('/', '\\'))!;
+        return root;
+    }
+
     public static (int Code, string Output) Run(string file, string arguments)
     {
         using var process = Process.Start(new ProcessStartInfo(file, arguments) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false })!;

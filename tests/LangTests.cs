@@ -33,7 +33,7 @@ public class LangTests
     public void EveryKeyTheWindowUsesHasTextInEveryLanguage()
     {
         Lang.Load();
-        var source = File.ReadAllText(Path.Combine(Root(), "src", "MainForm.cs"));
+        var source = File.ReadAllText(Path.Combine(Help.Root(), "src", "MainForm.cs"));
         var keys = System.Text.RegularExpressions.Regex.Matches(source, "(?:Lang\\.T\\(|Add\\(bar, |Button\\(|\\? |: )\"([a-z][a-zA-Z]+)\"").Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Value).Distinct().ToList();
         Assert.Contains("aboutBody", keys);
         foreach (var code in Lang.Codes)
@@ -56,12 +56,5 @@ public class LangTests
         Lang.Use("id");
         Lang.Load();
         Assert.Equal("id", Lang.Code);
-    }
-
-    internal static string Root()
-    {
-        var root = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root.TrimEnd('/', '\\'))!;
-        return root;
     }
 }

@@ -14,8 +14,7 @@ public sealed class SeatService : IDisposable
 
     public SeatService()
     {
-        var root = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "stubs"))) root = Path.GetDirectoryName(root.TrimEnd('/', '\\'))!;
+        var root = Help.Root();
         var output = Path.Combine(Path.GetTempPath(), "velvivel-seat");
         var build = Help.Run("dotnet", $"build \"{Path.Combine(root, "stubs", "seat")}\" -o \"{output}\"");
         Assert.True(build.Code == 0, build.Output);
