@@ -46,7 +46,9 @@ internal static class Help
     public static (int Code, string Output) Run(string file, string arguments)
     {
         using var process = Process.Start(new ProcessStartInfo(file, arguments) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false })!;
-        var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+        // Standard error is read alongside, so neither pipe can fill up and stall the process.
+        var error = process.StandardError.ReadToEndAsync();
+        var output = process.StandardOutput.ReadToEnd() + error.Result;
         process.WaitForExit();
         return (process.ExitCode, output);
     }
@@ -106,6 +108,24 @@ internal static class Help
 
     public static IEnumerable<T> All<T>(Control parent) where T : Control =>
         parent.Controls.Cast<Control>().SelectMany(child => child is T found ? [found] : All<T>(child));
+
+    /// <summary>
+    /// Picks a file in Mono's file dialog.
+    /// </summary>
+    public static Action<Form> Pick(string path) => dialog =>
+    {
+        All<ComboBox>(dialog).First(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+        All<Button>(dialog).First(button => button.Text == "Open").PerformClick();
+    };
+
+    /// <summary>
+    /// Reads a message box's text (Mono keeps it in msgbox_text), then closes it.
+    /// </summary>
+    public static Action<Form> Message(Action<string> seen) => dialog =>
+    {
+        seen(Get<string>(dialog, "msgbox_text"));
+        dialog.Close();
+    };
 
     /// <summary>
     /// Types the texts into a dialog's text boxes in order, then clicks its button with that text.

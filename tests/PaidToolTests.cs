@@ -153,14 +153,13 @@ public class PaidToolTests
         using var form = Help.Window(path, paid: true);
         string shown = null;
         Action<Form> sensitive = dialog => { Help.All<CheckBox>(dialog).Single(box => box.Text == Lang.T("sensitive")).Checked = true; Help.Fill(Lang.T("save"), "user-pw")(dialog); };
-        Help.Answer(form, () => Help.Click(form, "secure"), sensitive, dialog => { shown = Help.Get<string>(dialog, "msgbox_text"); dialog.Close(); });
+        Help.Answer(form, () => Help.Click(form, "secure"), sensitive, Help.Message(text => shown = text));
         var book = Help.Get<PdfBook>(form, "book");
         // "Sensitive" unticks every permission and, with no owner password given, makes one.
         Assert.StartsWith("own-", book.OwnerPassword);
         Assert.EndsWith(book.OwnerPassword, shown);
         Assert.False(book.AllowPrint || book.AllowCopy || book.AllowEdit);
-        Action<Form> pick = dialog => { Help.All<ComboBox>(dialog).First(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = pfx; Help.All<Button>(dialog).First(button => button.Text == "Open").PerformClick(); };
-        Help.Answer(form, () => Help.Click(form, "sign"), pick, Help.Fill("OK", "cert-pw"));
+        Help.Answer(form, () => Help.Click(form, "sign"), Help.Pick(pfx), Help.Fill("OK", "cert-pw"));
         Help.Click(form, "save");
         Help.Call(form, "ApplyText");
         Assert.EndsWith(Lang.T("signedBy") + " Di Signer", Help.Status(form));

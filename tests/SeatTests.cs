@@ -81,7 +81,7 @@ public class SeatTests : IClassFixture<SeatService>
         Help.Answer(form, () => Help.Click(form, "login"), Help.Fill(Lang.T("signIn"), "dee", "pw"), Help.Fill(Lang.T("signIn"), "dee", "pw", "424242"));
         Assert.Equal(Lang.T("needSeat"), Help.Status(form));
         string shown = null;
-        Help.Answer(form, () => Help.Click(form, "login"), dialog => { shown = Help.Get<string>(dialog, "msgbox_text"); dialog.Close(); });
+        Help.Answer(form, () => Help.Click(form, "login"), Help.Message(text => shown = text));
         Assert.Equal(Lang.T("signKept"), shown);
         using (var again = Help.Window(null)) Assert.Equal("dee", Help.Get<Seat>(again, "seat").Name);
         // A paid tool without a seat: the sign-in question, then needSeat, and nothing is armed.

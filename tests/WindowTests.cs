@@ -98,16 +98,15 @@ public class DialogTests
         var secured = Help.Temp("open.pdf");
         using (var book = PdfBook.Open(Help.Pdf("Opened"), null)) { book.UserPassword = "pw"; book.Save(secured); }
         using var form = Help.Window(null);
-        Action<Form> pick(string path) => dialog => { Help.All<ComboBox>(dialog).First(box => box.DropDownStyle == ComboBoxStyle.DropDown).Text = path; Help.All<Button>(dialog).First(button => button.Text == "Open").PerformClick(); };
-        Help.Answer(form, () => Help.Click(form, "open"), pick(secured), Help.Fill("OK", "bad"));
+        Help.Answer(form, () => Help.Click(form, "open"), Help.Pick(secured), Help.Fill("OK", "bad"));
         Assert.Equal(Lang.T("wrongPassword"), Help.Status(form));
-        Help.Answer(form, () => Help.Click(form, "open"), pick(secured), Help.Fill("OK", "pw"));
+        Help.Answer(form, () => Help.Click(form, "open"), Help.Pick(secured), Help.Fill("OK", "pw"));
         Assert.Equal(Lang.T("pageLabel") + " 1 / 1", Help.Status(form));
-        Help.Answer(form, () => Help.Click(form, "open"), pick(Help.Pdf("One", "Two")));
+        Help.Answer(form, () => Help.Click(form, "open"), Help.Pick(Help.Pdf("One", "Two")));
         Assert.Equal(Lang.T("pageLabel") + " 1 / 2", Help.Status(form));
         var text = Help.Temp("notes.pdf");
         File.WriteAllText(text, "no PDF here, only some words");
-        Help.Answer(form, () => Help.Click(form, "open"), pick(text));
+        Help.Answer(form, () => Help.Click(form, "open"), Help.Pick(text));
         Assert.Equal(Lang.T("readFail"), Help.Status(form));
     }
 
@@ -116,8 +115,7 @@ public class DialogTests
     {
         using var form = Help.Window(null);
         string shown = null;
-        Help.Answer(form, () => Help.Click(form, "about"), dialog => { shown = Help.Get<string>(dialog, "msgbox_text"); dialog.Close(); });
-        // Mono's message box keeps its text in msgbox_text.
+        Help.Answer(form, () => Help.Click(form, "about"), Help.Message(text => shown = text));
         Assert.Equal(Lang.T("aboutBody"), shown);
     }
 }
