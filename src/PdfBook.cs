@@ -298,26 +298,33 @@ internal sealed class PdfBook : IDisposable
         if (!string.IsNullOrEmpty(directory)) Directory.CreateDirectory(directory);
         var open = TempPdf();
         var keep = TempPdf();
-        File.WriteAllBytes(open, PlainBytes());
-        // Protection and signing modify the keep copy in place; the target path is written only
-        // once both have succeeded.
-        File.Copy(open, keep, true);
-        byte[] extra = null;
-        if (!string.IsNullOrEmpty(UserPassword))
+        // Both temporary copies, the plain one among them, are removed even when a step throws.
+        try
         {
-            // Without an owner password, the user password also acts as the owner password.
-            var owner = string.IsNullOrEmpty(OwnerPassword) ? UserPassword : OwnerPassword;
-            // The result of protection is passed to signing so the signature is made over the
-            // encrypted file.
-            extra = PdfFile.Protect(keep, UserPassword, owner, PdfAes.Flags(AllowPrint, AllowCopy, AllowEdit));
+            File.WriteAllBytes(open, PlainBytes());
+            // Protection and signing modify the keep copy in place; the target path is written only
+            // once both have succeeded.
+            File.Copy(open, keep, true);
+            byte[] extra = null;
+            if (!string.IsNullOrEmpty(UserPassword))
+            {
+                // Without an owner password, the user password also acts as the owner password.
+                var owner = string.IsNullOrEmpty(OwnerPassword) ? UserPassword : OwnerPassword;
+                // The result of protection is passed to signing so the signature is made over the
+                // encrypted file.
+                extra = PdfFile.Protect(keep, UserPassword, owner, PdfAes.Flags(AllowPrint, AllowCopy, AllowEdit));
+            }
+            // Signing needs both a certificate path and its password; otherwise the output is not
+            // signed.
+            if (!string.IsNullOrEmpty(CertPath) && !string.IsNullOrEmpty(CertPassword))
+                Signer = PdfSign.Sign(keep, CertPath, CertPassword, extra);
+            File.Copy(keep, path, true);
         }
-        // Signing needs both a certificate path and its password; otherwise the output is not
-        // signed.
-        if (!string.IsNullOrEmpty(CertPath) && !string.IsNullOrEmpty(CertPassword))
-            Signer = PdfSign.Sign(keep, CertPath, CertPassword, extra);
-        File.Copy(keep, path, true);
-        TryDelete(open);
-        TryDelete(keep);
+        finally
+        {
+            TryDelete(open);
+            TryDelete(keep);
+        }
         Source = path;
         // Source and Dirty change only after the copy to the target path has succeeded.
         Dirty = false;

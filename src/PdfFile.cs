@@ -32,7 +32,7 @@ internal sealed class PdfFile
         foreach (var item in all.OrderBy(item => item.Key))
         {
             if (item.Value.Offset <= 0) continue;
-            var scan = new PdfScan(data);
+            var scan = new PdfScan(data) { Offsets = all };
             PdfNode body;
             int id, gen;
             body = scan.ParseIndirect(item.Value.Offset, out id, out gen);

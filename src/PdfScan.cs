@@ -8,6 +8,8 @@ internal sealed class PdfScan(byte[] data)
     public int Index;
     // Arrays and dictionaries nested deeper than this are refused before the stack runs out.
     private int depth;
+    // The file's object offsets by id, through which an indirect stream /Length is read.
+    public Dictionary<int, (int Offset, int Gen)>? Offsets;
 
     public void Skip()
     {
@@ -87,7 +89,9 @@ internal sealed class PdfScan(byte[] data)
         Expect("stream");
         if (Index < data.Length && data[Index] == (byte)'\r') Index++;
         if (Index < data.Length && data[Index] == (byte)'\n') Index++;
-        if (dict.Get("/Length") is not PdfNum length || !int.TryParse(length.Raw, NumberStyles.Integer, CultureInfo.InvariantCulture, out var part)) throw new InvalidDataException("pdf-length");
+        var value = dict.Get("/Length");
+        if (value is PdfRef link && Offsets != null && Offsets.TryGetValue(link.Id, out var entry)) value = new PdfScan(data).ParseIndirect(entry.Offset, out _, out _);
+        if (value is not PdfNum length || !int.TryParse(length.Raw, NumberStyles.Integer, CultureInfo.InvariantCulture, out var part)) throw new InvalidDataException("pdf-length");
         if (part < 0 || Index + part > data.Length) throw new InvalidDataException("pdf-length");
         dict.Stream = new byte[part];
         Buffer.BlockCopy(data, Index, dict.Stream, 0, part);

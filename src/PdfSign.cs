@@ -40,33 +40,37 @@ internal static class PdfSign
             if (leaf > 0)
             {
                 newPage = size++;
-                newPages = size++;
                 pageDict = CloneDict((PdfDict)file.Find(leaf)!.Body);
+                // The page's own parent, which may sit below the root, is written again under its
+                // own id, so the rest of the page tree stays as it is.
+                newPages = pageDict.Get("/Parent") is PdfRef parentRef ? parentRef.Id : pagesRef.Id;
                 pageDict.Set("/Parent", new PdfRef { Id = newPages, Gen = 0 });
                 // /Annots ของ page ทำสำเนาใหม่แล้วเพิ่ม widget
-                var pageAnnots = pageDict.Get("/Annots") as PdfArray;
+                var pageAnnots = Resolve(file, pageDict.Get("/Annots")) as PdfArray;
                 var newAnnots = pageAnnots != null
                     ? CloneArray(pageAnnots) : new PdfArray();
                 newAnnots.Items.Add(new PdfRef { Id = widId, Gen = 0 });
                 pageDict.Set("/Annots", newAnnots);
-                pagesDict = CloneDict(rootPages);
-                // /Kids ทำสำเนาใหม่ ให้ตัวแรกชี้ page ใหม่
+                pagesDict = CloneDict((PdfDict)file.Find(newPages)!.Body);
+                // /Kids is copied, with the new page in the old page's place
                 if (pagesDict.Get("/Kids") is PdfArray kids)
                 {
                     var newKids = CloneArray(kids);
-                    if (newKids.Items.Count > 0 && newKids.Items[0] is PdfRef)
-                    { newKids.Items[0] = new PdfRef { Id = newPage, Gen = 0 }; }
+                    var at = newKids.Items.FindIndex(item => item is PdfRef kid && kid.Id == leaf);
+                    if (at >= 0)
+                    { newKids.Items[at] = new PdfRef { Id = newPage, Gen = 0 }; }
                     pagesDict.Set("/Kids", newKids);
                 }
             }
         }
-        // Catalog
+        // Catalog: its /Pages stays, as the rewritten parent keeps its id. The form keeps its
+        // fields and gains the signature's.
         var acroForm = CloneDict(root);
-        if (newPages > 0)
-        { acroForm.Set("/Pages", new PdfRef { Id = newPages, Gen = 0 }); }
-        var acro = new PdfDict();
+        var acro = Resolve(file, root.Get("/AcroForm")) is PdfDict form ? CloneDict(form) : new PdfDict();
         acro.Set("/SigFlags", new PdfNum { Raw = "3" });
-        acro.Set("/Fields", new PdfArray { Items = new List<PdfNode> { new PdfRef { Id = widId, Gen = 0 } } });
+        var fields = Resolve(file, acro.Get("/Fields")) is PdfArray had ? CloneArray(had) : new PdfArray();
+        fields.Items.Add(new PdfRef { Id = widId, Gen = 0 });
+        acro.Set("/Fields", fields);
         acroForm.Set("/AcroForm", acro);
         var catId = size++;
         // widget field ลายเซ็น — Rect [0,0,0,0] ไม่วาดบนหน้า, /P คือ page แรก
@@ -290,6 +294,10 @@ internal static class PdfSign
         clone.Stream = source.Stream;
         return clone;
     }
+
+    /// <summary>An indirect reference gives the object it names; any other value is itself.</summary>
+    static PdfNode? Resolve(PdfFile file, PdfNode? node) =>
+        node is PdfRef reference ? file.Find(reference.Id)?.Body : node;
 
     static PdfArray CloneArray(PdfArray source)
     {

@@ -131,6 +131,46 @@ public class PaidToolTests
         bytes[20] ^= 1;
         File.WriteAllBytes(path, bytes);
         Assert.False(PdfSign.TryVerify(path, null, out _));
+        // A wrong certificate password fails the save and leaves no temporary copy behind.
+        var temp = Directory.GetFiles(Path.Combine(Path.GetTempPath(), "velvivel"));
+        using (var book = PdfBook.Open(Help.Pdf("Not signed"), null))
+        {
+            (book.CertPath, book.CertPassword) = (pfx, "wrong");
+            Assert.ThrowsAny<System.Security.Cryptography.CryptographicException>(() => book.Save(Help.Temp("unsigned.pdf")));
+        }
+        Assert.Equal(temp, Directory.GetFiles(Path.Combine(Path.GetTempPath(), "velvivel")));
+    }
+
+    [Fact]
+    public void SignKeepsANestedPageTreeAndTheFirstPagesAnnotationsAndFormFields()
+    {
+        var path = Help.Pdf("First", "Second");
+        var file = PdfFile.Load(path);
+        PdfDict Body(PdfNode node) => (PdfDict)file.Find(((PdfRef)node).Id)!.Body;
+        PdfNode Parse(string text) => new PdfScan(System.Text.Encoding.ASCII.GetBytes(text)).ParseValue();
+        var root = Body(file.Trailer.Get("/Root"));
+        var kids = (PdfArray)Body(root.Get("/Pages")).Get("/Kids");
+        var node = file.Objects.Max(item => item.Id) + 1;
+        // Both pages move under an intermediate node; the first page's /Annots and the catalog's
+        // /AcroForm are indirect, and hold one text field.
+        file.Objects.Add(new PdfObject { Id = node, Body = new PdfDict { Items = { ("/Type", Parse("/Pages")), ("/Parent", root.Get("/Pages")), ("/Count", Parse("2")), ("/Kids", kids) } } });
+        file.Objects.Add(new PdfObject { Id = node + 1, Body = Parse("<</Type /Annot /Subtype /Widget /FT /Tx /T (Name) /Rect [72 72 200 90]>>") });
+        file.Objects.Add(new PdfObject { Id = node + 2, Body = Parse($"[{node + 1} 0 R]") });
+        file.Objects.Add(new PdfObject { Id = node + 3, Body = Parse($"<</Fields [{node + 1} 0 R]>>") });
+        foreach (var kid in kids.Items) Body(kid).Set("/Parent", Parse($"{node} 0 R"));
+        Body(kids.Items[0]).Set("/Annots", Parse($"{node + 2} 0 R"));
+        Body(root.Get("/Pages")).Set("/Kids", Parse($"[{node} 0 R]"));
+        root.Set("/AcroForm", Parse($"{node + 3} 0 R"));
+        file.Save(path);
+        var pfx = Help.Temp("tree.pfx");
+        PdfSign.MakeCert(pfx, "pw", "Tree Signer");
+        PdfSign.Sign(path, pfx, "pw", null);
+        using var book = PdfBook.Open(path, null);
+        Assert.Equal("Tree Signer", book.Signer);
+        Assert.Equal(2, book.PageCount);
+        Assert.Contains("Second", book.PageText(1));
+        Assert.Equal(2, book.Doc.Pages[0].Elements.GetArray("/Annots")!.Elements.Count);
+        Assert.Equal(2, book.Doc.Internals.Catalog.Elements.GetDictionary("/AcroForm")!.Elements.GetArray("/Fields")!.Elements.Count);
     }
 
     [Fact]
@@ -191,6 +231,8 @@ public class PaidToolTests
         using var slides = PresentationDocument.Open(pptx, false);
         Assert.Equal(2, slides.PresentationPart!.SlideParts.Count());
         Assert.All(slides.PresentationPart.SlideParts, slide => Assert.Single(slide.ImageParts));
+        // A deck without a slide master, layouts or sizes does not open.
+        Assert.Empty(new DocumentFormat.OpenXml.Validation.OpenXmlValidator().Validate(slides));
     }
 
     [Fact]

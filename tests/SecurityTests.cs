@@ -48,6 +48,11 @@ public class SecurityTests
         Assert.Equal(0, result.Code);
         using var book = PdfBook.Open(path, "qu");
         Assert.Contains("From qpdf", book.PageText(0));
+        // In QDF mode qpdf writes each stream's /Length as an object of its own.
+        var qdf = Help.Temp("qdf.pdf");
+        Help.Run("qpdf", $"--qdf --object-streams=disable --encrypt qu qo 256 -- \"{Help.Pdf("From qdf")}\" \"{qdf}\"");
+        using var fromQdf = PdfBook.Open(qdf, "qu");
+        Assert.Contains("From qdf", fromQdf.PageText(0));
     }
 
     [Fact]
