@@ -323,9 +323,9 @@ sealed class MainForm : Form
     {
         if (!NeedPaid() || !NeedBook()) return;
         // An unsaved or dirty book is saved first, because the clipboard shares the file on disk.
-        // If that save is cancelled, the check below stops the share.
+        // If that save is cancelled or fails, the check below stops the share.
         if (string.IsNullOrEmpty(book!.Source) || book.Dirty) SaveFile();
-        if (string.IsNullOrEmpty(book.Source) || !System.IO.File.Exists(book.Source)) return;
+        if (string.IsNullOrEmpty(book.Source) || book.Dirty || !System.IO.File.Exists(book.Source)) return;
         System.Windows.Forms.Clipboard.SetFileDropList(new System.Collections.Specialized.StringCollection { book.Source });
         status.Text = Lang.T("shareDone");
     }

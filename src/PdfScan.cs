@@ -177,7 +177,9 @@ internal sealed class PdfScan(byte[] data)
                             while (count < 2 && Index < data.Length && data[Index] >= (byte)'0' && data[Index] <= (byte)'7') { part += (char)data[Index++]; count++; }
                             output.WriteByte(Convert.ToByte(part, 8));
                         }
-                        else output.WriteByte(next);
+                        // A backslash at the end of a line continues the string: the line break is dropped.
+                        else if (next == (byte)'\r') { if (Index < data.Length && data[Index] == (byte)'\n') Index++; }
+                        else if (next != (byte)'\n') output.WriteByte(next);
                         break;
                 }
                 continue;
