@@ -39,7 +39,7 @@ internal sealed class PdfDict : PdfNode
     {
         // Searches from the end, so the most recent entry for a duplicated key wins.
         for (var i = Items.Count - 1; i >= 0; i--)
-            if (Items[i].Item1 == key) return Items[i].Item2;
+            if (Items[i].Key == key) return Items[i].Value;
         return null;
     }
 
@@ -47,7 +47,7 @@ internal sealed class PdfDict : PdfNode
     {
         // Set removes every earlier duplicate before adding, keeping one entry per key at the end
         // of the order.
-        Items.RemoveAll(item => item.Item1 == key);
+        Items.RemoveAll(item => item.Key == key);
         Items.Add((key, value));
     }
 }
