@@ -31,8 +31,8 @@ internal static class PdfSign
         var widId = size++;
         // page แรกถือ widget ของลายเซ็น
         var newPage = 0;
-        var newPages = 0;
-        PdfDict? pageDict = null, pagesDict = null;
+        var parentId = 0;
+        PdfDict? pageDict = null, parentDict = null;
         if (root.Get("/Pages") is PdfRef pagesRef
             && file.Find(pagesRef.Id)?.Body is PdfDict rootPages)
         {
@@ -43,35 +43,35 @@ internal static class PdfSign
                 pageDict = CloneDict((PdfDict)file.Find(leaf)!.Body);
                 // The page's own parent, which may sit below the root, is written again under its
                 // own id, so the rest of the page tree stays as it is.
-                newPages = pageDict.Get("/Parent") is PdfRef parentRef ? parentRef.Id : pagesRef.Id;
-                pageDict.Set("/Parent", new PdfRef { Id = newPages, Gen = 0 });
+                parentId = pageDict.Get("/Parent") is PdfRef parentRef ? parentRef.Id : pagesRef.Id;
+                pageDict.Set("/Parent", new PdfRef { Id = parentId, Gen = 0 });
                 // /Annots ของ page ทำสำเนาใหม่แล้วเพิ่ม widget
                 var pageAnnots = Resolve(file, pageDict.Get("/Annots")) as PdfArray;
                 var newAnnots = pageAnnots != null
                     ? CloneArray(pageAnnots) : new PdfArray();
                 newAnnots.Items.Add(new PdfRef { Id = widId, Gen = 0 });
                 pageDict.Set("/Annots", newAnnots);
-                pagesDict = CloneDict((PdfDict)file.Find(newPages)!.Body);
+                parentDict = CloneDict((PdfDict)file.Find(parentId)!.Body);
                 // /Kids is copied, with the new page in the old page's place
-                if (pagesDict.Get("/Kids") is PdfArray kids)
+                if (parentDict.Get("/Kids") is PdfArray kids)
                 {
                     var newKids = CloneArray(kids);
                     var at = newKids.Items.FindIndex(item => item is PdfRef kid && kid.Id == leaf);
                     if (at >= 0)
                     { newKids.Items[at] = new PdfRef { Id = newPage, Gen = 0 }; }
-                    pagesDict.Set("/Kids", newKids);
+                    parentDict.Set("/Kids", newKids);
                 }
             }
         }
         // Catalog: its /Pages stays, as the rewritten parent keeps its id. The form keeps its
         // fields and gains the signature's.
-        var acroForm = CloneDict(root);
-        var acro = Resolve(file, root.Get("/AcroForm")) is PdfDict form ? CloneDict(form) : new PdfDict();
-        acro.Set("/SigFlags", new PdfNum { Raw = "3" });
-        var fields = Resolve(file, acro.Get("/Fields")) is PdfArray had ? CloneArray(had) : new PdfArray();
+        var catalog = CloneDict(root);
+        var acroForm = Resolve(file, root.Get("/AcroForm")) is PdfDict form ? CloneDict(form) : new PdfDict();
+        acroForm.Set("/SigFlags", new PdfNum { Raw = "3" });
+        var fields = Resolve(file, acroForm.Get("/Fields")) is PdfArray had ? CloneArray(had) : new PdfArray();
         fields.Items.Add(new PdfRef { Id = widId, Gen = 0 });
-        acro.Set("/Fields", fields);
-        acroForm.Set("/AcroForm", acro);
+        acroForm.Set("/Fields", fields);
+        catalog.Set("/AcroForm", acroForm);
         var catId = size++;
         // widget field ลายเซ็น — Rect [0,0,0,0] ไม่วาดบนหน้า, /P คือ page แรก
         var widget = new PdfDict();
@@ -94,19 +94,19 @@ internal static class PdfSign
         // ทุก object ใหม่ต้องลง xref ให้ครบ
         var offsets = new Dictionary<int, int>();
         using var appendix = new MemoryStream();
-        void Obj(int fp, PdfNode node)
+        void Obj(int id, PdfNode node)
         {
             appendix.WriteByte((byte)'\n');
-            offsets[fp] = original.Length + (int)appendix.Length;
+            offsets[id] = original.Length + (int)appendix.Length;
             appendix.Write(Encoding.ASCII.GetBytes(
-                fp.ToString(CultureInfo.InvariantCulture) + " 0 obj\n"));
+                id.ToString(CultureInfo.InvariantCulture) + " 0 obj\n"));
             PdfFile.WriteNode(appendix, node);
             appendix.Write(Encoding.ASCII.GetBytes("\nendobj\n"));
         }
-        if (pageDict != null && pagesDict != null)
+        if (pageDict != null && parentDict != null)
         {
             Obj(newPage, pageDict);
-            Obj(newPages, pagesDict);
+            Obj(parentId, parentDict);
         }
         Obj(widId, widget);
         var sig = new PdfDict();
@@ -124,26 +124,26 @@ internal static class PdfSign
         offsets[sigId] = original.Length + (int)appendix.Length;
         appendix.Write(Encoding.ASCII.GetBytes(
             sigId.ToString(CultureInfo.InvariantCulture) + " 0 obj\n<<"));
-        foreach (var (key2, value) in sig.Items)
+        foreach (var (name, value) in sig.Items)
         {
-            appendix.Write(Encoding.ASCII.GetBytes(key2 + " "));
+            appendix.Write(Encoding.ASCII.GetBytes(name + " "));
             PdfFile.WriteNode(appendix, value);
         }
         appendix.Write(Encoding.ASCII.GetBytes("/ByteRange " + byteRangeHint));
         var contentsPos = original.Length + (int)appendix.Length + "/Contents ".Length;
         appendix.Write(Encoding.ASCII.GetBytes("/Contents <" + slot + ">"));
         appendix.Write(Encoding.ASCII.GetBytes(">>\nendobj\n"));
-        Obj(catId, acroForm);
+        Obj(catId, catalog);
         var xrefOffset = original.Length + (int)appendix.Length;
         var touched = new List<int>();
-        if (newPages > 0) { touched.Add(newPage); touched.Add(newPages); }
+        if (parentId > 0) { touched.Add(newPage); touched.Add(parentId); }
         touched.Add(widId); touched.Add(sigId); touched.Add(catId);
         appendix.Write(Encoding.ASCII.GetBytes("xref\n"));
-        foreach (var fp in touched.OrderBy(item => item))
+        foreach (var id in touched.OrderBy(item => item))
         {
             appendix.Write(Encoding.ASCII.GetBytes(
-                fp.ToString(CultureInfo.InvariantCulture) + " 1\n"
-                + offsets[fp].ToString("D10", CultureInfo.InvariantCulture) + " 00000 n \n"));
+                id.ToString(CultureInfo.InvariantCulture) + " 1\n"
+                + offsets[id].ToString("D10", CultureInfo.InvariantCulture) + " 00000 n \n"));
         }
         var trailer = new PdfDict();
         trailer.Set("/Size", new PdfNum { Raw = size.ToString(CultureInfo.InvariantCulture) });
@@ -168,12 +168,10 @@ internal static class PdfSign
             (output.Length - (rangeEnd + 1)).ToString("D10", CultureInfo.InvariantCulture));
         var realBytes = Encoding.ASCII.GetBytes(real);
         Buffer.BlockCopy(realBytes, 0, output, brPos + "/ByteRange [".Length, realBytes.Length);
-        var first = new byte[contentsPos];
-        Buffer.BlockCopy(output, 0, first, 0, contentsPos);
         var tailLength = output.Length - (rangeEnd + 1);
-        var covered = new byte[first.Length + tailLength];
-        Buffer.BlockCopy(first, 0, covered, 0, first.Length);
-        Buffer.BlockCopy(output, rangeEnd + 1, covered, first.Length, tailLength);
+        var covered = new byte[contentsPos + tailLength];
+        Buffer.BlockCopy(output, 0, covered, 0, contentsPos);
+        Buffer.BlockCopy(output, rangeEnd + 1, covered, contentsPos, tailLength);
         var cms = new SignedCms(new ContentInfo(covered), detached: true);
         cms.ComputeSignature(new CmsSigner(cert) { IncludeOption = X509IncludeOption.EndCertOnly }, silent: true);
         var packet = cms.Encode();
@@ -225,8 +223,8 @@ internal static class PdfSign
                 var whole = PdfFile.Load(path);
                 if (whole.Trailer.Get("/Encrypt") is PdfRef encryptRef
                     && whole.Find(encryptRef.Id)?.Body is PdfDict enc
-                    && PdfAes.Unlock(enc, password, out var key2))
-                { unlock = key2; }
+                    && PdfAes.Unlock(enc, password, out var fileKey))
+                { unlock = fileKey; }
             }
             // A packed blob begins with its random IV, which can start with 0x30 as CMS DER does,
             // so it is unpacked unless it reads as CMS as it stands.
