@@ -305,19 +305,19 @@ internal sealed class PdfBook : IDisposable
             // Protection and signing modify the keep copy in place; the target path is written only
             // once both have succeeded.
             File.Copy(open, keep, true);
-            byte[] extra = null;
+            byte[] key = null;
             if (!string.IsNullOrEmpty(UserPassword))
             {
                 // Without an owner password, the user password also acts as the owner password.
                 var owner = string.IsNullOrEmpty(OwnerPassword) ? UserPassword : OwnerPassword;
                 // The result of protection is passed to signing so the signature is made over the
                 // encrypted file.
-                extra = PdfFile.Protect(keep, UserPassword, owner, PdfAes.Flags(AllowPrint, AllowCopy, AllowEdit));
+                key = PdfFile.Protect(keep, UserPassword, owner, PdfAes.Flags(AllowPrint, AllowCopy, AllowEdit));
             }
             // Signing needs both a certificate path and its password; otherwise the output is not
             // signed.
             if (!string.IsNullOrEmpty(CertPath) && !string.IsNullOrEmpty(CertPassword))
-                Signer = PdfSign.Sign(keep, CertPath, CertPassword, extra);
+                Signer = PdfSign.Sign(keep, CertPath, CertPassword, key);
             File.Copy(keep, path, true);
         }
         finally

@@ -64,7 +64,7 @@ internal sealed class PdfFile
         }
         Trailer.Items.RemoveAll(item => item.Key == "/Prev");
         Trailer.Set("/Size", new PdfNum { Raw = (max + 1).ToString(CultureInfo.InvariantCulture) });
-        var ref_ = header.Length + (int)body.Length;
+        var xrefOffset = header.Length + (int)body.Length;
         using var table = new MemoryStream();
         table.Write(Encoding.ASCII.GetBytes("xref\n0 " + (max + 1).ToString(CultureInfo.InvariantCulture) + "\n"));
         table.Write(Encoding.ASCII.GetBytes("0000000000 65535 f \n"));
@@ -75,7 +75,7 @@ internal sealed class PdfFile
         }
         table.Write(Encoding.ASCII.GetBytes("trailer\n"));
         WriteNode(table, Trailer);
-        table.Write(Encoding.ASCII.GetBytes("\nstartxref\n" + ref_.ToString(CultureInfo.InvariantCulture) + "\n%%EOF\n"));
+        table.Write(Encoding.ASCII.GetBytes("\nstartxref\n" + xrefOffset.ToString(CultureInfo.InvariantCulture) + "\n%%EOF\n"));
         using var output = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
         output.Write(header);
         body.Position = 0;

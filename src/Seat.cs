@@ -38,10 +38,10 @@ sealed class Seat
     var data = await Read(response); if (data == null) return new LoginResult { Code = "busy" };
     var ok = data.Value.TryGetProperty("ok", out var okValue) && okValue.ValueKind == JsonValueKind.True;
     var needCode = data.Value.TryGetProperty("needCode", out var codeValue) && codeValue.ValueKind == JsonValueKind.True;
-    var code1 = data.Value.TryGetProperty("code", out var codeText) && codeText.ValueKind == JsonValueKind.String ? codeText.GetString() ?? "" : "";
+    var serviceCode = data.Value.TryGetProperty("code", out var codeText) && codeText.ValueKind == JsonValueKind.String ? codeText.GetString() ?? "" : "";
     // Reports "need-code" when the service asks for a code, otherwise the service's own code,
     // which may be empty.
-    if (!ok) return new LoginResult { Code = needCode ? "need-code" : code1 };
+    if (!ok) return new LoginResult { Code = needCode ? "need-code" : serviceCode };
     Token = data.Value.TryGetProperty("token", out var tokenText) && tokenText.ValueKind == JsonValueKind.String ? tokenText.GetString() ?? "" : "";
     // Falls back to the user name that was typed.
     Name = data.Value.TryGetProperty("name", out var nameText) && nameText.ValueKind == JsonValueKind.String ? nameText.GetString() ?? "" : user;
