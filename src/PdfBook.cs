@@ -366,8 +366,7 @@ internal sealed class PdfBook : IDisposable
 
     private static string SignerOf(string path, string password)
     {
-        string name;
-        return PdfSign.TryVerify(path, password, out name) ? name : "";
+        return PdfSign.TryVerify(path, password, out var name) ? name : "";
     }
 
     private static string Trim(string text) => text.Length > 240 ? text[..240] : text;

@@ -82,8 +82,7 @@ internal static class PdfCheck
                 throw new InvalidDataException("docx");
         }
         Stage = "verify";
-        string signed;
-        if (!PdfSign.TryVerify(encrypted, SamplePassword, out signed) || signed.Length == 0)
+        if (!PdfSign.TryVerify(encrypted, SamplePassword, out var signed) || signed.Length == 0)
             throw new InvalidDataException("sign");
         using (var left = PdfBook.Open(plain, null))
         using (var right = PdfBook.Open(other, null))

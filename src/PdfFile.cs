@@ -33,9 +33,7 @@ internal sealed class PdfFile
         {
             if (item.Value.Offset <= 0) continue;
             var scan = new PdfScan(data) { Offsets = all };
-            PdfNode body;
-            int id, gen;
-            body = scan.ParseIndirect(item.Value.Offset, out id, out gen);
+            var body = scan.ParseIndirect(item.Value.Offset, out var id, out var gen);
             if (id != item.Key) continue;
             file.Objects.Add(new PdfObject { Id = id, Gen = gen, Body = body });
         }
