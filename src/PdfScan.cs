@@ -6,8 +6,9 @@ namespace VelviVel;
 internal sealed class PdfScan(byte[] data)
 {
     public int Index;
-    // Arrays and dictionaries nested deeper than this are refused before the stack runs out.
-    private int depth;
+    // Arrays and dictionaries nested deeper than MaxNesting are refused before the stack runs out.
+    private const int MaxNesting = 512;
+    private int nesting;
     // The file's object offsets by id, through which an indirect stream /Length is read.
     public Dictionary<int, (int Offset, int Gen)>? Offsets;
 
@@ -207,7 +208,7 @@ internal sealed class PdfScan(byte[] data)
 
     private PdfArray ReadArray()
     {
-        if (++depth > 512) throw new InvalidDataException("pdf-depth");
+        if (++nesting > MaxNesting) throw new InvalidDataException("pdf-depth");
         Index++;
         var array = new PdfArray();
         while (true)
@@ -216,13 +217,13 @@ internal sealed class PdfScan(byte[] data)
             if (Index < data.Length && data[Index] == (byte)']') { Index++; break; }
             array.Items.Add(ParseValue());
         }
-        depth--;
+        nesting--;
         return array;
     }
 
     private PdfDict ReadDict()
     {
-        if (++depth > 512) throw new InvalidDataException("pdf-depth");
+        if (++nesting > MaxNesting) throw new InvalidDataException("pdf-depth");
         Index += 2;
         var dict = new PdfDict();
         while (true)
@@ -232,7 +233,7 @@ internal sealed class PdfScan(byte[] data)
             if (ParseValue() is not PdfName key) throw new InvalidDataException("pdf-key");
             dict.Items.Add((key.Name, ParseValue()));
         }
-        depth--;
+        nesting--;
         return dict;
     }
 }
